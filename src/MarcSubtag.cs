@@ -1,0 +1,57 @@
+namespace EvvoRix {
+	public class MarcSubtag {
+		private string code;
+		private string val;
+		private bool modify;
+
+		public string Code { get { return code; } set { code = value; modify = true; } }
+		public string Val { get { return val; } set { val = value; modify = true; } }
+		/// <summary>
+		/// Setting Item splits the first character off as the code; a one-character value changes
+		/// the code without marking the subfield modified.
+		/// </summary>
+		public string Item { get { return Code + Val; } set { if (value.Length>0) { code = value.Substring(0, 1); if (value.Length>1) { val = value.Substring(1); modify = true; } } } }
+
+		/// <summary>
+		/// An empty string gives code " " and an empty value; otherwise the first character is the
+		/// code and the rest the value.
+		/// </summary>
+		public MarcSubtag(string str) {
+			code = " ";
+			val = "";
+			if (str.Length > 0) {
+				code = str.Substring(0, 1);
+				val = str.Substring(1);
+			}
+		}
+
+		public MarcSubtag(string scode, string sval) {
+			code = " ";
+			if (scode.Length > 0)
+				code = scode.Substring(0, 1);
+			val = sval;
+		}
+
+		public override string ToString() {
+			return Val;
+		}
+
+		public MarcSubtag Clone() {
+			return new MarcSubtag(code, val);
+		}
+
+        /// <summary>
+        /// The Val setter already marks modified, so the comparison adds nothing beyond that.
+        /// </summary>
+        public void Set(string val) {
+			string _val = this.Val;
+			this.Val = val;
+			if (this.Val != _val) {
+				this.modify = true;
+			}
+		}
+
+        public bool IsModify() { return modify; }
+        public void ResetModify() { modify = false; }
+	}
+}

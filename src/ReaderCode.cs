@@ -1,0 +1,17 @@
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Web;
+using System.Xml.Serialization;
+
+public class ReaderCode
+{
+    /// <summary>
+    /// Name starts as an empty string rather than null, unlike Title.
+    /// </summary>
+    public string Name { get; set; } = "";
+    public string Title { get; set; }
+    public int MaxHand { get; set; }
+    public int MaxOrder { get; set; }
+    public bool bDebt { get; set; }
+}
