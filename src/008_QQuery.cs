@@ -7,6 +7,9 @@ using System.Data.SqlClient;
 
 namespace EvvoRix
 {
+	// Направление сортировки, имя выводится в ORDER BY
+	public enum qdir {asc, desc}
+
 	public class QQuery : List <QCond>
     	{	public string Table {get; set;}
     		public List <KeyValuePair<string, qdir>> OrderBy {get; set;}
@@ -101,7 +104,7 @@ namespace EvvoRix
 										return null;
 									res.qq1.AddRange(GetRange(1, i - 1));
 									res.bind = this[i + 1].bind;
-									res.qq2.AddRange(GetRange(i + 1, Count - i - 1));
+									res.qq2.AddRange(GetRange(i + 2, Count - i - 2));
 									return res;
 								}
 							}

@@ -1,6 +1,14 @@
 using System;
 
 namespace EvvoRix {
+	// Состояние книги, BOOKSTATES.STATE
+	public enum BS {
+		NOTHING = 0,
+		ORDER = 2,
+		ORDER_IN_STORAGE = 6,
+		DELETED = 3
+	}
+
 	public class BSDef {
 		public int IDBS { get; set; }
 		public string RDR_ID { get; set; }

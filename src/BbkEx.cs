@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 
-using RegexLib;
 
 namespace EvvoRix {
 	public class BbkEx {
@@ -18,7 +17,7 @@ namespace EvvoRix {
 
         public void LoadCodeTypes() {
 			var s = tt.GetProp("BiblioParams.CodeTypes", "bbk:ББК", -1);
-            CodeTypes = tt.ToList(s).ConvertAll(x => tt.Div(x, ":"));
+            CodeTypes = tt.ToList(s, ",").ConvertAll(x => tt.Div(x, ":"));
 		}
 
 		/// <summary>

@@ -94,7 +94,7 @@ namespace EvvoRix
 
 			set
 			{
-				Add(param, value);
+				Set(param, value);
 			}
 		}
 
@@ -719,8 +719,8 @@ namespace EvvoRix
 
 		public virtual void Set(string key, object val, bool bIgnoreOff = false)
 		{
-			// если флаг, возвращаем что передавались пустые
-			if (bIgnoreOff && !QItem.IsValid(val))
+			// если флаг, пустые значения не записываем
+			if (bIgnoreOff && QItem.IsValid(val))
 				return;
 
 			string type = val == null ? "DBNull" : val.GetType().Name;
@@ -1193,6 +1193,32 @@ namespace EvvoRix
 		public bool IsOn()
 		{
 			return tt.IsOn(this.RdrId);
+		}
+	}
+
+	/// <summary>
+	/// Читатель для заказа книг: категория и доступные филиалы
+	/// </summary>
+	public class ReaderDef : ReaderData
+	{
+		public RdrCodeDef Rdc { get; set; }
+		public List<int> aBranch { get; set; }
+
+		public ReaderDef(string rdrId) : base(rdrId)
+		{
+			Rdc = RdrCodeDef.LoadByRdrId(rdrId);
+			aBranch = new List<int>();
+			if (!IsOn())
+				return;
+			aBranch.Add(0);
+			if (BranchId != 0)
+				aBranch.Add(BranchId);
+		}
+
+		// Пункт доступен, если читатель есть и филиал пункта 0 или филиал читателя
+		public static bool IsBPAccessibleForReader(string rdrId, int idp)
+		{
+			return !SysApi.GetReader(rdrId, SysApi.GetBookPoint(idp).BranchId).IsEmpty();
 		}
 	}
 

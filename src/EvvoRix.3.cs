@@ -43,7 +43,7 @@ namespace EvvoRix
 			StringBuilder sb = new StringBuilder();
 			// Subfields are joined with "/" into a single term rather than added separately, so a
 			// type D record adds one entry.
-			foreach (string t in tt.ToList(qdict["TAGS"], " ,", takeNull: false, subDoSplit: false)) tt.Append(sb, Rec.GetSubTag(t), "/");
+			foreach (string t in tt.ToList(qdict["TAGS"], " ,", true)) tt.Append(sb, Rec.GetSubTag(t), "/");
 			// An empty record still yields one term, the " <null>" marker, so the dictionary never
 			// gets an empty set.
 			if (sb.Length == 0) this.Add(" <null>");
@@ -63,7 +63,7 @@ namespace EvvoRix
 				// With no SEPS each tag's content goes in whole; the set drops duplicates and
 				// keeps the terms sorted.
 				if (tt.IsEmpty(seps)) this.Add(t);
-				else foreach (string t2 in tt.ToList(t, seps, takeNull:true, subDoSplit:true)) this.Add(t2);
+				else foreach (string t2 in tt.ToList(t, seps, true, true)) this.Add(t2);
 			}
 			// When no value was added, the " <null>" marker (leading space included) makes the set
 			// non-empty, as in type D.

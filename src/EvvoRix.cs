@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using EvvoRix;
-using lanvatia;
 
 namespace EvvoRix {
 	public static class EvvoRix {

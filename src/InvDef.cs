@@ -123,6 +123,8 @@ namespace EvvoRix
         }
     }
     //======================================================================================
+    public enum kvType { Text }
+    //======================================================================================
     public class KeyValue
     {
         public string Key { get; set; }
@@ -173,6 +175,11 @@ namespace EvvoRix
         public string str { get; set; }
         public MString(object s) { str = s.ToString(); }
     }
+    //======================================================================================
+    /// <summary>
+    /// LONGTIMEPROC.OPCODE values.
+    /// </summary>
+    public enum LTP { RebuildDict = 1, RefreshAllDicts = 2, RebuildAllDicts = 3, BuildIdxAll = 4 }
     //======================================================================================
     public static class LTProc
     {

@@ -223,6 +223,7 @@ namespace EvvoRix
                     if (marcSubtag.Code == code && marcSubtag.Val == val)
                     {
                         mtag.RemoveAt(i);
+                        Modify = true;
                         ++num;
                     }
                 }
@@ -322,7 +323,7 @@ namespace EvvoRix
             var mtag = new MarcTag();
             if (!bNewTag)
                 mtag = GetTag(stag.Substring(0, 3));
-            if (mtag.IsEmpty())
+            if (mtag.IsNull())
             {
                 Add(mtag);
                 mtag.Code = stag;
@@ -567,7 +568,7 @@ namespace EvvoRix
                 foreach (var msub in mtag)
                 {
                     if (msub.Code == "1")
-                        mlinks = msub.Val == ltag;
+                        mlinks = tt.Left(msub.Val, 3) == ltag;
                     else if (mlinks && msub.Code == sstag)
                         msubs.Add(msub);
                 }
@@ -814,7 +815,7 @@ namespace EvvoRix
                     string str = marcDoc.Substring(startIndex1, 3);
                     stringBuilder.Append(str);
                     if (MarcTag.IsControlTag(str, false))
-                        stringBuilder.Append(MarcRecord.spSubtag).Append("  0");
+                        stringBuilder.Append("  ").Append(MarcRecord.spSubtag).Append("0");
                     stringBuilder.Append(marcDoc.Substring(startIndex2 + num1 + 1, length - 1));
                     startIndex1 += 12;
                 }
@@ -1181,7 +1182,10 @@ namespace EvvoRix
         public static List<MarcRecord> XmlToMarc(string xml)
         {
             List<MarcRecord> recs = new List<MarcRecord>();
-            var xml_tops = System.Xml.Linq.XDocument.Parse(xml).Descendants("record");
+            var xdoc = System.Xml.Linq.XDocument.Parse(xml);
+            foreach (var xe in xdoc.Descendants().ToList())
+                xe.Name = xe.Name.LocalName; // MARCXML slim namespace of WrapXml
+            var xml_tops = xdoc.Descendants("record");
             foreach (var xml_top in xml_tops)
             {
                 var rec = new MarcRecord();
@@ -1191,7 +1195,7 @@ namespace EvvoRix
                     rec.SetSubTag("0000", leader);
                 foreach (var field in xml_top.Elements("controlfield"))
                 {
-                    rec.SetSubTag(tt.Attr(field, "tag"), field.Value);
+                    rec.SetSubTag(tt.Attr(field, "tag") + "0", field.Value);
                 }
                 foreach (var field in xml_top.Elements("datafield"))
                 {

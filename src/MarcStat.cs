@@ -1,4 +1,3 @@
-using lanvatia;
 using System;
 using System.Collections.Generic;
 

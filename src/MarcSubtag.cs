@@ -7,10 +7,10 @@ namespace EvvoRix {
 		public string Code { get { return code; } set { code = value; modify = true; } }
 		public string Val { get { return val; } set { val = value; modify = true; } }
 		/// <summary>
-		/// Setting Item splits the first character off as the code; a one-character value changes
-		/// the code without marking the subfield modified.
+		/// Setting Item splits the first character off as the code and the rest as the value, and
+		/// marks the subfield modified.
 		/// </summary>
-		public string Item { get { return Code + Val; } set { if (value.Length>0) { code = value.Substring(0, 1); if (value.Length>1) { val = value.Substring(1); modify = true; } } } }
+		public string Item { get { return Code + Val; } set { if (value.Length>0) { code = value.Substring(0, 1); val = value.Substring(1); modify = true; } } }
 
 		/// <summary>
 		/// An empty string gives code " " and an empty value; otherwise the first character is the
@@ -41,11 +41,11 @@ namespace EvvoRix {
 		}
 
         /// <summary>
-        /// The Val setter already marks modified, so the comparison adds nothing beyond that.
+        /// Marks the subfield modified only when the value changes.
         /// </summary>
         public void Set(string val) {
 			string _val = this.Val;
-			this.Val = val;
+			this.val = val;
 			if (this.Val != _val) {
 				this.modify = true;
 			}

@@ -1,5 +1,11 @@
 namespace EvvoRix
 {
+	// Коды операций условия, в порядке массива QCond.sqlOp
+	public enum qop {eq, gt, ge, lt, le, ne, starts, ends, contains, notnull, isnull, notstarts, notends, notcontains}
+
+	// Коды связывания условий, в порядке массива QCond.sqlBind
+	public enum qbind {none, bb, be, and, or, andnot}
+
 	public class QCond
 	{
 		public string Name {get; set;}
@@ -19,7 +25,7 @@ namespace EvvoRix
 			  	return tt.ToSql((int)Val, 0);
 			  if (Val is double)
 			    return tt.ToStr((double)Val, false, true);
-			  return tt.ToSql(Val.ToString(), false, true);
+			  return tt.ToSql(Val?.ToString(), false, true);
 			}
 		}
 		
@@ -36,7 +42,7 @@ namespace EvvoRix
 		public string sqlVal
 		{
 			get{if (Val is string)
-				return tt.ToSql(strVal, true, true);
+				return tt.ToSql(Val.ToString(), true, true);
 				return strVal;
 			}
 		}
@@ -111,7 +117,7 @@ namespace EvvoRix
 		
 		public string SqlCond(string pref = "")
 		{
-			if (Val == null && (int) bind == 0)
+			if (Val == null && (int) bind == 0 && sqlOp[(int)Oper].IndexOf('&') >= 0)
 				return "";
 			if (!string.IsNullOrEmpty(Table))
 				pref = Table + ".";

@@ -277,7 +277,7 @@ namespace EvvoRix
 			}
 			else if (t == "datetime") res = ((DateTime) o1).CompareTo((DateTime) o2);
 			
-			return res;
+			return SortAsc ? res : -res;
 		}
 
 		
@@ -420,7 +420,7 @@ namespace EvvoRix
 		{
 			if (this.IsEmpty())
 				return;
-			SetType(this.FindIndex(x=>tt.Comp(x[0].Key, key) == 0), stype);
+			SetType(this[0].FindIndex(x=>tt.Comp(x.Key, key) == 0), stype);
 		}
 		
 		public void SetType(int index, string stype)

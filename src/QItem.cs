@@ -198,7 +198,7 @@ namespace EvvoRix
 					return;
 				
 				string	upkey = Key.ToUpper();
-				if (upkey.IndexOf("DATE") >= 0 || Key == "BIRTHDAY")
+				if (upkey.IndexOf("DATE") >= 0 || upkey == "BIRTHDAY")
 				{
 					this.Type = "Double";
 					this.Val = tt.ParseDate(Val.ToString()).ToOADate();

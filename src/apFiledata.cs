@@ -15,6 +15,17 @@ namespace EvvoRix
         public string OriginalFileName { get; set; }
     }
 
+    /// <summary>
+    /// The state of a plagiarism check.
+    /// </summary>
+    public enum CheckStatus
+    {
+        NotStarted,
+        InProgress,
+        Ready,
+        Failed
+    }
+
     public class apResult
     {
         /// <summary>

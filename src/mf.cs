@@ -1,4 +1,3 @@
-using lanvatia;
 
 namespace EvvoRix {
 	public static class mf {

@@ -431,7 +431,7 @@ namespace EvvoRix
 			return MT( str, s2, sep );
 		}
 
-		static public string MT( string s1, string s2, string sep )
+		static public string MT( this string s1, string s2, string sep )
 		{
 			if( string.IsNullOrEmpty( s1 ) && string.IsNullOrEmpty( s2 ) )
 			{
@@ -516,9 +516,7 @@ namespace EvvoRix
 
 		static public string DecodeHtmlData( this string str )
 		{
-			// Decoding runs in the same order as encoding. Input such as "&amp;lt;" therefore
-			// decodes twice, to "<".
-			return str.Replace( "&amp;", "&" ).Replace( "&lt;", "<" ).Replace( "&gt;", ">" ).Replace( "&apos;", "'" ).Replace( "&quot;", "\"" ).Replace( "&#092;", "\\" );
+			return str.Replace( "&lt;", "<" ).Replace( "&gt;", ">" ).Replace( "&apos;", "'" ).Replace( "&quot;", "\"" ).Replace( "&#092;", "\\" ).Replace( "&amp;", "&" );
 		}
 
 		static public string Div1( this string str, string delim, bool bTrim = false, bool bSeps = false )
@@ -888,9 +886,9 @@ namespace EvvoRix
 			try
 			{
 				// Reads the MARC 005 layout from GetMarcDate. Missing month and day default to 1
-				// and missing time parts to 0. The tenths digit at offset 15 is passed as
-				// milliseconds.
-				return new DateTime( Mid( str, 0, 4, "1900" ).ToInt( 0 ), Mid( str, 4, 2, "1" ).ToInt( 0 ), Mid( str, 6, 2, "1" ).ToInt( 0 ), Mid( str, 8, 2, "0" ).ToInt( 0 ), Mid( str, 10, 2, "0" ).ToInt( 0 ), Mid( str, 12, 2, "0" ).ToInt( 0 ), Mid( str, 15, 1, "0" ).ToInt( 0 ) );
+				// and missing time parts to 0. The tenths digit at offset 15 becomes
+				// milliseconds times 100.
+				return new DateTime( Mid( str, 0, 4, "1900" ).ToInt( 0 ), Mid( str, 4, 2, "1" ).ToInt( 0 ), Mid( str, 6, 2, "1" ).ToInt( 0 ), Mid( str, 8, 2, "0" ).ToInt( 0 ), Mid( str, 10, 2, "0" ).ToInt( 0 ), Mid( str, 12, 2, "0" ).ToInt( 0 ), Mid( str, 15, 1, "0" ).ToInt( 0 ) * 100 );
 			}
 			catch( Exception ex )
 			{
@@ -1550,10 +1548,6 @@ namespace EvvoRix
 			int i = str.LastIndexOf( sep );
 			if( i < 0 )
 				return "";
-
-			// A separator at the start returns the whole string, separator included.
-			if( i == 0 )
-				return str;
 
 			var s = str.Substring( i + sep.Length );
 			if( !bTrim )
