@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using EvvoRix;
 using Xunit;
 
@@ -16,6 +17,19 @@ static class Env
 		d.SetFormat(format);
 		db.GetDbConn = () => d;
 		Settings();
+	}
+
+	// A SQL Server stand-in of its own on a free port, connected and with the shipped schema.
+	public static SqlServerStub.TdsServer Database()
+	{
+		var server = new SqlServerStub.TdsServer(0, ":memory:");
+		server.Start();
+		Settings();
+		tt.aErr = null;
+		SiglaDef.aPrior = null;
+		db.SetSingleConnection("Data Source=127.0.0.1," + server.Port + ";Initial Catalog=evvorix;User ID=sa;Password=x");
+		Assert.True(db.conn.ExecScript(tt.LoadScript(Path.Combine(tt.GetAppPath(), "sql", "EvvoRix.sql"))), tt.GetLastErrorMessage());
+		return server;
 	}
 
 	public static void Settings()
