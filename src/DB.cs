@@ -559,8 +559,8 @@ namespace EvvoRix {
 
         /// <summary>
         /// Sets every public field of obj. A string cond is used as a raw WHERE clause. For an
-        /// object cond, each field gives an equality test, or "is null" when its value is off. With
-        /// no cond, every row of the table is updated.
+        /// object cond, each field gives an equality test, or "is null" when it renders as null (an
+        /// empty string or unset date). With no cond, every row of the table is updated.
         /// </summary>
         public int Update(string table, object obj, object cond = null) {
             List<string> columns = new List<string>();
@@ -577,7 +577,7 @@ namespace EvvoRix {
                 } else {
                     foreach (var fi in cond.GetType().GetFields()) {
                         string val = GetFieldValue(fi, cond);
-                        if (!tt.IsOff(val))
+                        if (!tt.Equ(val, "null"))
                             condList.Add(fi.Name + " = " + val);
                         else
                             condList.Add(fi.Name + " is null");
@@ -594,7 +594,7 @@ namespace EvvoRix {
 
         public int Remove (string table, object cond) {
             string condClause = GetCondClause(cond);
-            string query = tt.CT("DELETE FROM " + table, condClause, " WHERE ");
+            string query = tt.MT("DELETE FROM " + table, condClause, " WHERE ");
             return Exec(query);
         }
 
@@ -619,7 +619,7 @@ namespace EvvoRix {
             lock (lockObj) {
                 List<string> cols = new List<string>();
                 // TOP 0 returns the column schema without reading any rows.
-                SqlDataReader rs = conn.rs("SELECT TOP 0 * FROM " + table);
+                SqlDataReader rs = this.rs("SELECT TOP 0 * FROM " + table);
                 if (rs == null) {
                     return cols;
                 }
@@ -689,7 +689,7 @@ namespace EvvoRix {
 
         public int GetId(string table, object cond) {
             string condClause = GetCondClause(cond);
-            return GetInt(tt.CT("SELECT ID FROM " + table, condClause, " WHERE "));
+            return GetInt(tt.MT("SELECT ID FROM " + table, condClause, " WHERE "));
         }
 
         public string Fit(string query) {

@@ -11,7 +11,7 @@ namespace EvvoRix {
 				+ " DECLARE @sql nvarchar(max) = N'DROP TABLE ' + QUOTENAME(OBJECT_SCHEMA_NAME(OBJECT_ID(@name, N'U')))"
 				+ " + N'.' + QUOTENAME(OBJECT_NAME(OBJECT_ID(@name, N'U')));"
 				+ " EXEC(@sql) END";
-			return db.conn.ExecWithParam(query, new SqlParameter("@name", (object)name ?? DBNull.Value)) > 0;
+			return db.conn.ExecWithParam(query, new SqlParameter("@name", (object)name ?? DBNull.Value)) >= 0;
 		}
 	}
 }

@@ -480,7 +480,7 @@ namespace EvvoRix
 		  	fields = new List<string>(fields.Where(x => x != identCol));
 		  	
 		  if (tt.IsOn(colList))
-		  	fields = new List<string>(fields.Join(tt.ToList(colList), col => col, ccol => ccol, (col,ccol)=>col));
+		  	fields = new List<string>(fields.Join(tt.ToList(colList, ","), col => col, ccol => ccol, (col,ccol)=>col));
 		  if (fields.Count == 0)
 		  	fields.Add("top 0 *");
 		  
