@@ -31,7 +31,7 @@ public class CatalogueTests
 		d.RollBack();
 		Assert.Equal(0, d.GetInt("SELECT COUNT(*) FROM DOCREF"));
 
-		dd.DropTable("PREORDERS");
+		Assert.True(dd.DropTable("PREORDERS"));
 		Assert.False(d.IsTableExists("PREORDERS"));
 	}
 
