@@ -275,7 +275,7 @@ namespace EvvoRix
 			if ( mf . MARC21 && mt . Code == "110" )
 				return mt . GetSubTag ( 'a' ) . Append ( mt . GetSubTags ( "b" , ". " , 1 ) , ". " ) + mt . GetSubTags ( "ndc" , "; " , 1 ) . CT ( " (" , ")" ) ;
 			if ( mf . MARC21 && mt . Code == "111" )
-				return mt . GetSubTag ( 'a' ) + mt . GetSubTags ( "ndc" , "; " , 1 ) . CT ( "(" , ")" ) ;
+				return mt . GetSubTag ( 'a' ) + mt . GetSubTags ( "ndc" , "; " , 1 ) . CT ( " (" , ")" ) ;
 
 			if ( mf . RUSMARC && mt . Code == "710" )
 				return mt . GetSubTag ( 'a' ) . Append ( mt . GetSubTags ( "bh" , ". " , 1 ) , ". " ) + mt . GetSubTags ( "cdfe" , "; " , 1 ) . CT ( " (" , ")" ) ;
@@ -451,10 +451,10 @@ namespace EvvoRix
 					top = res ;
 					}
 				}
-			// The body is built with bBold, which is false if a header from 029 or 509 has already
-			// taken the bold. The field is then updated to match.
-			top = top . MT ( GetBibInfo ( full , bBold ) , br ) ;
+			// The field takes bBold before the body is built, so when a header from 029 or 509 has
+			// already taken the bold, the title stays plain.
 			bold = bBold ;
+			top = top . MT ( GetBibInfo ( full , bBold ) , br ) ;
 			return top ;
 			}
 
@@ -591,7 +591,7 @@ namespace EvvoRix
 					if ( rc . IndexOf ( id ) >= 0 )
 						{
                         // Series subfields get separators by code. Before any title text, only $x
-                        // gets a prefix ("ISBN "). Once text exists, $x is introduced by ", ISSN
+                        // gets a prefix ("ISSN "). Once text exists, $x is introduced by ", ISSN
                         // ".
                         sSeporator = GetSerialSeparator ( id , tt . IsOn ( s ) ) ;
                         s += val . CT ( sSeporator , "" ) ;
@@ -630,9 +630,9 @@ namespace EvvoRix
 			if ( Rec . RecType == "e" || Rec . RecType == "f" )
 				ff = Rec . GetSubTags ( mf . URT ( "255abcdefg" , "206a" ) , ";" ) ;
 
-			// RecType must equal "g" here, so for RUSMARC the c/d alternatives never apply. The
-			// line holds in practice only when the record type is g.
-			if ( ( Rec . RecType == "c" || Rec . RecType == "d" || mf . MARC21 ) && Rec . RecType == "g" )
+			// Printed music (record types c and d) takes the musical presentation area, as does
+			// every MARC21 record that has a 254.
+			if ( Rec . RecType == "c" || Rec . RecType == "d" || mf . MARC21 )
 				ff = ff . Append ( Rec . GetSubTags ( mf . URT ( "254a" , "208ad" ) , mf . URT ( ";" , "=" ) ) , msep ) ;
 
 			if ( docType == "p" || docType == "d" )
@@ -716,9 +716,9 @@ namespace EvvoRix
 			string ff = GetHeading ( ) ;
 			if ( String . IsNullOrEmpty ( ff ) )
 				return ff ;
-			// The title is bolded when it stands in as the heading. That happens with more than
-			// three authors, or with no authors at all while bold is on.
-			if ( aAuth . Count > 3 || ( aAuth . Count == 0 && String . IsNullOrEmpty ( firstAuth ) && bold ) )
+			// While bold is on, the title is bolded when it stands in as the heading: with more
+			// than three authors, or with no authors at all.
+			if ( bold && ( aAuth . Count > 3 || ( aAuth . Count == 0 && String . IsNullOrEmpty ( firstAuth ) ) ) )
 				ff = bh + ff + bt ;
 			if ( full && ! NewGost )
 				{
@@ -791,7 +791,7 @@ namespace EvvoRix
 			/// </summary>
 			string s = tt.GetProp("BiblioParams.AreaOfNotes", "");
 			if (tt.IsOff(s))
-				s = tt.GetProp("BiblioParams.AreaOfNotes"+ mf.URT (".marc21" , "rusmarc"), "");
+				s = tt.GetProp("BiblioParams.AreaOfNotes"+ mf.URT (".marc21" , ".rusmarc"), "");
 			if (tt.IsOff(s))
 				return "";
 
@@ -812,7 +812,7 @@ namespace EvvoRix
 				res = res . MT ( ll . ToStr ( "; " ) , msep ) ; }
 
 			if ( mf . RUSMARC )
-				{ var ff = Rec . GetAllSubTags ( "0109 0119 1339 0159 0169 0179" ) ;
+				{ var ff = Rec . GetAllSubTags ( "0109 0119 0139 0159 0169 0179" ) ;
 				res = res . MT ( ff . ToStr ( msep ) , msep ) ;
 				}
 
@@ -1063,7 +1063,7 @@ namespace EvvoRix
 				foreach ( MarcTag marcTag in this . Rec . GetTags ( "024" ) )
 					{
 					sS4 = marcTag . GetSubTag ( 'a' ) ;
-					if ( tt . IsOff ( sS4 ) )
+					if ( tt . IsOff ( sS4 ) && marcTag . Ind1 != "2" )
 						continue;
 					// Indicator 2 marks ISMN. Indicator 7 takes its prefix from the source in $2.
 					if ( marcTag . Ind1 == "2" )
@@ -1173,7 +1173,7 @@ namespace EvvoRix
 				{
 				sS3 = bStr;
 				bStr = "";
-				foreach (MarcTag marcTag in this.Rec.GetTags ("013"))
+				foreach (MarcTag marcTag in this.Rec.GetTags ("015"))
 					{
 					bool flag2 = false;
 					sS4 = marcTag.GetSubTag ('a');
@@ -1197,7 +1197,7 @@ namespace EvvoRix
 
 				sS3 = bStr;
 				bStr = "";
-				foreach (MarcTag marcTag in this.Rec.GetTags ("013"))
+				foreach (MarcTag marcTag in this.Rec.GetTags ("016"))
 					{
 					bool flag2 = false;
 					sS4 = marcTag.GetSubTag ('a');
@@ -1329,9 +1329,9 @@ namespace EvvoRix
 			if ( full )
 				{
 				res = res + Rec . GetSubTag ( mf . URT ( "245c" , "200f" ) ) . CT ( " / " , "" ) ;
+				res = res + OblIzdanie ( ) . CT ( msep , "" ) ;
 				res = res . Append ( GetPubl ( ) , msep ) ;
 
-				res = res + OblIzdanie ( ) . CT ( msep , "" ) ;
 				res = res + OblFizKharact ( ) . CT ( msep , "" ) ;
 				res = res + OblSeria ( ) . CT ( msep , "" ) ;
 				res = res + OblPrim ( ) . CT ( msep , "" ) ;
@@ -1428,7 +1428,7 @@ namespace EvvoRix
 			/// <returns>разделитель для подполя</returns>
 			if (!bOn)
 				{ if (tt.Equ (subtag , "x"))
-					return "ISBN ";
+					return "ISSN ";
 				return "";
 				}
 
@@ -1517,10 +1517,9 @@ namespace EvvoRix
 				bFirst = true ;
 				}
 
-			// Strips a leading separator left when the first publication tag has no place but does
-			// have a publisher or date. Example: " : Nauka, 2001" becomes ": Nauka, 2001" after
-			// the first test and "Nauka..." only if the first char is one of ",;:"; IndexOfAny==0
-			// means the very first character.
+			// Strips a leading separator, with its spaces, left when the first publication tag has
+			// no place but does have a publisher or date: " : Nauka, 2001" becomes "Nauka, 2001".
+			res = res . TrimStart ( ) ;
 			if ( res . IndexOfAny ( ",;:" . ToCharArray ( ) ) == 0 )
 				{
 				res = res . Substring ( 1 ) ;
@@ -1820,10 +1819,10 @@ namespace EvvoRix
 						Biblio m = new Biblio ( linkRec ) ;
 						m . bold = false ;
 						res = res . MT ( m . Authors ( ShowFullAuthName , false ) , msep ) ;
-						res = res . MT ( m . OblPubl ( ) , msep ) ;
 						res = res . MT ( m . OblZaglAndSvedObOtv ( ) , msep ) ;
 						res += m . OblIzdanie ( ) . CT ( msep , "" ) ;
 						res += m . OblSpecSved ( ) . CT ( msep , "" ) ;
+						res = res . MT ( m . OblPubl ( ) , msep ) ;
 						res += linkRec . GetSubTag ( "200v" ) . CT ( msep , "" ) ;
 						}
 					}
