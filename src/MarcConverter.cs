@@ -154,18 +154,8 @@ namespace EvvoRix
                 // 'd'.
                 c008[38] = c4xx[21] == '0' ? ' ' : 'd';
                 Array.ConstrainedCopy(c4xx, 22, c008, 35, 3);
-            }
-            s = RecFrom.GetSubTag("105a");
-            if (!s.IsEmpty())
-            {
-                char[] c4xx = (s + s0).ToCharArray();
-                // 105a[0..3], [4..7] and [8..10] go to 008[18..21], [24..27] and [29..31].
-                Array.ConstrainedCopy(c4xx, 0, c008, 18, 4);
-                Array.ConstrainedCopy(c4xx, 4, c008, 24, 4);
-                Array.ConstrainedCopy(c4xx, 8, c008, 29, 3);
-                c008[33] = c4xx[11] == 'y' ? '0' : '1';
-                c008[34] = c4xx[12] == 'y' ? ' ' : c4xx[12];
-                // 105a[20] maps to the 008[28] code. An unlisted value leaves it blank.
+                // 100a[20], the government publication code, maps to the 008[28] code. An unlisted
+                // value leaves it blank.
                 switch (c4xx[20])
                 {
                     case 'a': c008[28] = 'f'; break;
@@ -180,6 +170,17 @@ namespace EvvoRix
                     case 'y': c008[28] = ' '; break;
                     case 'z': c008[28] = 'z'; break;
                 }
+            }
+            s = RecFrom.GetSubTag("105a");
+            if (!s.IsEmpty())
+            {
+                char[] c4xx = (s + s0).ToCharArray();
+                // 105a[0..3], [4..7] and [8..10] go to 008[18..21], [24..27] and [29..31].
+                Array.ConstrainedCopy(c4xx, 0, c008, 18, 4);
+                Array.ConstrainedCopy(c4xx, 4, c008, 24, 4);
+                Array.ConstrainedCopy(c4xx, 8, c008, 29, 3);
+                c008[33] = c4xx[11] == 'y' ? '0' : '1';
+                c008[34] = c4xx[12] == 'y' ? ' ' : c4xx[12];
             }
             s = RecFrom.GetSubTag("102a");
             // A country code shorter than 2 characters is ignored. A 2-character code is padded
@@ -290,7 +291,7 @@ namespace EvvoRix
                             TagParam = qConverter.FindRow("tag", "700").AsString("tdata");
                             Us2Rus700(m, reccommon);
                         }
-                        RecFrom.DeleteTags("700a");
+                        RecFrom.DeleteTags("700");
                     }
 
                     string s200 = cloneLink.GetSubTag('t');
@@ -347,7 +348,7 @@ namespace EvvoRix
                     TagParam = qConverter.FindRow("tag", "700").AsString("tdata");
                     Rus2Us700(mrr461.GetTag("700"));
                     TagParam = qConverter.FindRow("tag", "701").AsString("tdata");
-                    Rus2Us700(mrr461.GetTag("701"));
+                    Rus2Us701(mrr461.GetTag("701"));
                 }
                 else if (mrr461.GetSubTag("710a").IsOn())
                 {
@@ -388,7 +389,7 @@ namespace EvvoRix
                 RecTo.SetSubTag("245a", mts1[0]);
                 for (int i = 1; i < mts1.Count; i++)
                 {
-                    MarcTag mt = new MarcTag("740a");
+                    MarcTag mt = new MarcTag("740");
                     mt.Add("a", mts1[i], false);
                     RecTo.AddTag(mt);
                 }
@@ -582,9 +583,9 @@ namespace EvvoRix
             if (s1.Length < 40)
                 return;
 
-            // The century is guessed from yy: 30 or more gives "20", less gives "19". For example,
-            // "45…" gives 2045 and "12…" gives 1912.
-            string cent = s1.Substring(0, 2).ToInt(0) >= 30 ? "20" : "19";
+            // The century is guessed from yy: 30 or more gives "19", less gives "20". For example,
+            // "45…" gives 1945 and "12…" gives 2012.
+            string cent = s1.Substring(0, 2).ToInt(0) >= 30 ? "19" : "20";
             char[] c1 = s1.ToCharArray();
             MarcTag mtt = new MarcTag("100");
 
@@ -598,7 +599,7 @@ namespace EvvoRix
             Array.ConstrainedCopy(c1, 0, c2, 2, 15);
             switch (c2[8])
             {
-                case 'r': c2[8] = 'f'; break;
+                case 'r': c2[8] = 'e'; break;
                 case 's': c2[8] = 'd'; break;
             }
             switch (s1[28]) // 20
@@ -695,6 +696,7 @@ namespace EvvoRix
                         mtTo = mtFrom.Clone();
                         mtTo.Code = tt.Left(param, 3);
                         recTo.AddTag(mtTo);
+                        mtTo = null;
                         continue;
                     }
 
@@ -734,6 +736,7 @@ namespace EvvoRix
                             }
                         }
                     }
+                    if (sInd.IndexOfAny("#$".ToCharArray()) >= 0) mtTo.Inds = new string(cInd);
                     // A tag is added only if it is non-empty and not already in the record, so a
                     // reused target is not duplicated.
                     if (!mtTo.IsEmpty() && recTo.Find(x => x == mtTo) == null) recTo.Add(mtTo);
@@ -1105,7 +1108,7 @@ namespace EvvoRix
             }
             if (!mt2.GetSubTag('a').IsEmpty())
             {
-                TagParam.Replace("aa", "");
+                TagParam = TagParam.Replace("aa", "");
             }
             RecTo.DeleteTag("101");
             TransferTag(mt, mt2);
@@ -1298,7 +1301,7 @@ namespace EvvoRix
             RecTo.SetSubTag("100a", new string(chs));
         }
 
-        private void Us2Rus024(MarcTag mt)
+        public void Us2Rus024(MarcTag mt)
         {
             // The subfields map by position, a→a, c→d, d→b, z→z. Only first indicators 0 (→016)
             // and 2 (→013) are converted.
@@ -1384,7 +1387,7 @@ namespace EvvoRix
                 }
             }
             string s; s = sb.ToString(); 
-            if (s.IsOn()) { mt_To.Add(sList[3], s, false); return mt_To; }
+            if (s.IsOn()) { mt_To.Add(sTo[3], s, false); return mt_To; }
             return mt_To;
         }
 
@@ -1414,7 +1417,7 @@ namespace EvvoRix
             if (s.IsOn()) RecTo.SetSubTag("245b", s);
         }
 
-        private void Rus2Us600(MarcTag mt)
+        public void Rus2Us600(MarcTag mt)
         {
             if (mt.GetSubTag('g').IsEmpty())
             {
