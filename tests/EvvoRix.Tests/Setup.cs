@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using EvvoRix;
@@ -8,6 +9,18 @@ using Xunit;
 
 static class Env
 {
+	// The library joins file names straight onto AppDomain.BaseDirectory, which .NET Framework
+	// ends with a separator; the test runner's domain under Mono does not.
+	static Env()
+	{
+		var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+		if (!baseDir.EndsWith("/"))
+		{
+			var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(AppDomain.CurrentDomain);
+			setup.ApplicationBase = baseDir + "/";
+		}
+	}
+
 	public static Dictionary<string, string> Props = new Dictionary<string, string>();
 
 	// A db with the MARC format set, handed in through db.GetDbConn; settings from Props.
