@@ -33,6 +33,7 @@ public class MarcTests
 		Assert.Equal("Ш1", copy.GetShelfCode());
 		Assert.Equal("Книга", copy.GetDocTypeName());
 		Assert.Equal("Война и мир", copy.GetDocTitle());
+		Assert.Equal("Толстой Лев Николаевич. Война и мир", copy.GetTitle());
 
 		Assert.Equal("роман", copy.DeleteSubTag("200e").Val);
 		copy.DeleteTags("701");
