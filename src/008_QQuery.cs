@@ -20,7 +20,7 @@ namespace EvvoRix
     		OrderBy = new List<KeyValuePair<string, qdir>> ();
     		}
 
-    		public QQuery(List <QCond> qc)
+    		public QQuery(List <QCond> qc) : this()
     		{	AddRange (qc);
     		}
     		
@@ -51,7 +51,7 @@ namespace EvvoRix
     		
     		public QQuery Append(QCond qc)
     		{
-    			if (qc.IsEmpty())
+    			if (qc.IsEmpty() || qc.SqlCond() == "")
     				return this;
     			if (Count > 0) 
 	    			if (this[Count-1].bCond || this[Count-1].bind == qbind.be)

@@ -585,7 +585,7 @@ namespace EvvoRix
 				table = Table;
 
 			// понять, какое значение указывает на ключ.
-			string id = qSrc.AsString(idCol);
+			string id = (qSrc ?? this).AsString(idCol);
 			if (bStrId) id = tt.ToSql(id, true, true);
 
 			string update_str = ToUpdateClause(idCol, qSrc, UpdatedColumns, bStrId);
@@ -1110,6 +1110,7 @@ namespace EvvoRix
 		public ReaderData(QRow qr)
 		{
 			AddRange(qr);
+			Code = new ReaderCode();
 
 			if (tt.IsOff(this.RdrId))
 				return;

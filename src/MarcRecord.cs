@@ -1193,9 +1193,14 @@ namespace EvvoRix
                 var leader = tt.Elem(xml_top, "leader");
                 if (tt.IsOn(leader))
                     rec.SetSubTag("0000", leader);
+                if (leader.Length > 7)
+                {
+                    if (leader[6] != ' ') rec.RecType = leader[6].ToString();
+                    if (leader[7] != ' ') rec.BibLevel = leader[7].ToString();
+                }
                 foreach (var field in xml_top.Elements("controlfield"))
                 {
-                    rec.SetSubTag(tt.Attr(field, "tag") + "0", field.Value);
+                    rec.AddSubTag(tt.Attr(field, "tag") + "0", field.Value, true);
                 }
                 foreach (var field in xml_top.Elements("datafield"))
                 {

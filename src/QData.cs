@@ -338,7 +338,7 @@ namespace EvvoRix
 			public QRow FindRow (string name, int val)
 			{
 				QRow	res = this.Find (qrow => qrow.Find (qitem => qitem.Type == intType && qitem.Key == name 
-				                                    && val == (int) qitem.Val) != null);
+				                                    && qitem.Val is int && val == (int) qitem.Val) != null);
 				if (res == null)
 					res = new QRow ();
 				return res;
@@ -348,7 +348,7 @@ namespace EvvoRix
 			public QRow FindRow (string name, double val)
 			{
 				QRow	res = this.Find (qrow => qrow.Find (qitem => qitem.Type == "Double" && qitem.Key == name 
-				                                    && val == (double) qitem.Val) != null);
+				                                    && qitem.Val is double && val == (double) qitem.Val) != null);
 				if (res == null)
 					res = new QRow ();
 				return res;
@@ -358,7 +358,7 @@ namespace EvvoRix
 			public QRow FindRow (string name, string val)
 			{
 				QRow	res = this.Find (qrow => qrow.Find (qitem => qitem.Type == strType && qitem.Key == name 
-				                                    && tt.Comp (val, (string) qitem.Val) == 0) != null);
+				                                    && qitem.Val is string && tt.Comp (val, (string) qitem.Val) == 0) != null);
 				if (res == null)
 					res = new QRow ();
 				return res;

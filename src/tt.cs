@@ -350,22 +350,22 @@ namespace EvvoRix
 		static public double ToDouble( this string str )
 		{
 			double res;
-			// Tries the comma form first and then the dot form, so either separator parses under
-			// the current culture. If both fail, the result is 0.
-			if( double.TryParse( str.Replace( '.', ',' ), out res) )
+			// Tries the comma form first and then the dot form, with no thousands separator, so the
+			// current culture's decimal separator is taken either way. If both fail, the result is 0.
+			if( double.TryParse( str.Replace( '.', ',' ), NumberStyles.Float, null, out res) )
 				return res;
 
-			double.TryParse(str.Replace(',', '.'), out res);
+			double.TryParse(str.Replace(',', '.'), NumberStyles.Float, null, out res);
 			return res;
 		}
 
 		static public float ToFloat( this string str )
 		{
 			float res;
-			if( float.TryParse( str.Replace( '.', ',' ), out res ) )
+			if( float.TryParse( str.Replace( '.', ',' ), NumberStyles.Float, null, out res ) )
 				return res;
 
-			float.TryParse( str.Replace( ',', '.' ), out res );
+			float.TryParse( str.Replace( ',', '.' ), NumberStyles.Float, null, out res );
 			return res;
 		}
 
@@ -506,7 +506,7 @@ namespace EvvoRix
 
 		static public string XmlEncode( this string str )
 		{
-			return str.Replace( "&", "&amp;" ).Replace( "<", "&lt;" ).Replace( ">", "&gt;" ).Replace( "&#34;", "&quot;" ).Replace( "'", "&apos;" );
+			return str.Replace( "&", "&amp;" ).Replace( "<", "&lt;" ).Replace( ">", "&gt;" ).Replace( "\"", "&quot;" ).Replace( "'", "&apos;" );
 		}
 
 		static public string EncodeHtmlData( this string str )

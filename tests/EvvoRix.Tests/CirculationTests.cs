@@ -50,6 +50,13 @@ public class CirculationTests
 	}
 
 	[Fact]
+	public void UnknownReaderIsNoDebtor()
+	{
+		var r9 = new ReaderData("R9");
+		Assert.Equal(new object[] { 0, false, false }, new object[] { r9.HandCount, r9.Debtor, r9.DenyOrder });
+	}
+
+	[Fact]
 	public void J18_BookStates()
 	{
 		Assert.False(new BSDef { IDP = 1, DOC_ID = 1, STATE = BS.ORDER, CHSDATE = DateTime.Now }.Insert());

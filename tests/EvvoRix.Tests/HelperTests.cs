@@ -104,4 +104,26 @@ public class HelperTests
 		Assert.Equal(DateTime.Today.AddDays(10), cp.DateTo);
 		Assert.Equal(30, cp.DaysProlong);
 	}
+
+	[Fact]
+	public void NumbersParseWithEitherSeparatorInAnyCulture()
+	{
+		var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+		try
+		{
+			foreach (var name in new[] { "", "ru-RU" })
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(name);
+				Assert.Equal(new[] { 3.75, 0.5 }, new[] { "3.75".ToDouble(), "0,5".ToDouble() });
+				Assert.Equal(3.75f, "3,75".ToFloat());
+			}
+		}
+		finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+	}
+
+	[Fact]
+	public void XmlEncodeEscapesQuotes()
+	{
+		Assert.Equal("&quot;a&quot; &amp; &apos;b&apos;", "\"a\" & 'b'".XmlEncode());
+	}
 }

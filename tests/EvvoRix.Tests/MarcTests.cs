@@ -93,6 +93,21 @@ public class MarcTests
 	}
 
 	[Fact]
+	public void MarcXmlKeepsRepeatedControlFields()
+	{
+		var rec = MarcRecord.XmlToMarc("<record><controlfield tag='007'>ta</controlfield><controlfield tag='007'>cr una</controlfield></record>")[0];
+		Assert.Equal(new[] { "ta", "cr una" }, rec.GetAllSubTags("0070"));
+	}
+
+	[Fact]
+	public void MarcXmlTakesTypeAndLevelFromTheLeader()
+	{
+		var rec = MarcRecord.XmlToMarc("<record><leader>00000nas a2200000 a 4500</leader></record>")[0];
+		Assert.Equal("as", rec.RecType + rec.BibLevel);
+		Assert.Equal("nas", rec.DocToMarc(false).Substring(5, 3));
+	}
+
+	[Fact]
 	public void LinkedMarcSubtagsMatchTheLinkedTagCode()
 	{
 		var rec = Env.Rec("46100$12001 $aСерия$vТ. 1$17001 $aАвтор");

@@ -28,6 +28,19 @@ public class QueryTests
 	}
 
 	[Fact]
+	public void ConditionWithoutValueGetsNoJoiningAnd()
+	{
+		Assert.Equal("A = 1 AND C = 3", QQuery.Set("A", 1).Append("B", null).Append("C", 3).SqlCond());
+	}
+
+	[Fact]
+	public void QueryFromConditionsCanBeOrdered()
+	{
+		var q = new QQuery(QQuery.Set("A", 1)).AppendOrderBy("A");
+		Assert.Equal("ORDER BY A asc", q.sqlOrderBy());
+	}
+
+	[Fact]
 	public void SplitOfABracketedQueryLeavesTheBindOut()
 	{
 		var q = new QQuery().Append(qbind.bb).Append("A", 1).Append("B", 2).Append(qbind.be).Append(qbind.or).Append("C", 3);
@@ -96,6 +109,25 @@ public class QueryTests
 		var once = new QData();
 		once.Append("G", "a"); once.Append("G", "a"); once.Append("G", "b");
 		Assert.Equal(new[] { "a", "", "b" }, once.Once("G").Select(r => r["G"]));
+	}
+
+	[Fact]
+	public void UpdateQueryWithoutSourceTakesTheRowsId()
+	{
+		var row = new QRow().Append("ID", 2).Append("NAME", "x");
+		Assert.Equal("UPDATE P SET NAME=N'x' WHERE ID=2", row.GetUpdateQuery("ID", table: "P"));
+	}
+
+	[Fact]
+	public void FindRowPassesNullCells()
+	{
+		var qd = new QData();
+		var nulls = qd.Append();
+		nulls.Add("I", System.DBNull.Value, "Int32"); nulls.Add("D", System.DBNull.Value, "Double"); nulls.Add("S", System.DBNull.Value, "String");
+		qd.Append(new QRow().Append("I", 1).Append("D", 2.5).Append("S", "s"));
+		Assert.Same(qd[1], qd.FindRow("I", 1));
+		Assert.Same(qd[1], qd.FindRow("D", 2.5));
+		Assert.Same(qd[1], qd.FindRow("S", "s"));
 	}
 
 	[Fact]
