@@ -315,7 +315,7 @@ namespace EvvoRix
 				{
 				string val = mt . GetSubTag ( "q" ) ;
 				if ( val . Length > 0 )
-					ff = val ;
+					ff = ff . Append ( val , " " ) ;
 				}
 
 			if ( invert )
@@ -498,6 +498,7 @@ namespace EvvoRix
 					str1 = GetSingleLevelBiblio ( ) ;
 					linkrec = repRec . LinkTagToRec ( ) ;
 					Biblio m = new Biblio ( linkrec ) ;
+					m . Init ( full , bold , bh , bt , br ) ;
 					str2 = m . GetCompressedBiblio ( ) ;
 					}
 				else
@@ -506,6 +507,7 @@ namespace EvvoRix
 					if ( ! linkrec . IsEmpty ( ) )
 						{
 						Biblio m = new Biblio ( linkrec ) ;
+						m . Init ( full , bold , bh , bt , br ) ;
 						str1 = m . GetSingleLevelBiblio ( ) ;
 						}
 
@@ -520,6 +522,7 @@ namespace EvvoRix
 				if ( ! linkrec . IsEmpty ( ) )
 					{
 					Biblio m = new Biblio ( linkrec ) ;
+					m . Init ( full , bold , bh , bt , br ) ;
 					str1 = m . GetSingleLevelBiblio ( ) ;
 					}
 
@@ -553,6 +556,7 @@ namespace EvvoRix
 				if ( ! docRec . IsEmpty ( ) )
 					{
 					Biblio m = new Biblio ( docRec ) ;
+					m . Init ( full , bold , bh , bt , br ) ;
 					str = m . GetSingleLevelBiblio ( ) ;
 					}
 				string str1 = GetSpecificationForPeriodicals ( ) ;
@@ -679,7 +683,7 @@ namespace EvvoRix
 		/// <returns></returns>
 		public string GetHeaderFromTag509 ( MarcTag mt )
 			{
-			var s = "";
+			var s = mt . GetSubTag ( "a" ) ;
 			return s;
 			}
 		public string GetBibInfo ( bool full , bool bold )
@@ -723,10 +727,11 @@ namespace EvvoRix
 			if ( full && ! NewGost )
 				{
 				string s1 = Rec . GetSubTag ( mf . URT ( "245h" , "200b" ) ) ;
-				// The general material designation is bracketed unless it already contains "[".
+				// The general material designation is bracketed unless it already contains "[",
+				// and follows the title after one space.
 				if ( s1 . IndexOf ( '[' ) < 0 )
-					s1 = s1 . CT ( " [" , "] " ) ;
-				ff = ff + s1 ;
+					s1 = s1 . CT ( "[" , "]" ) ;
+				ff = ff . MT ( s1 , " " ) ;
 				}
 
 			string bb ;
@@ -1415,6 +1420,8 @@ namespace EvvoRix
 				res = mt . GetSubTag ( "a" ) . Append ( ff , " : " ) ;
 			res = res . MT ( GetPubl ( ) , msep ) ;
 			res = res . MT ( OblPrim ( ) , msep ) ;
+			res = sp3 + res ;
+			res = AdjustBiblioText ( res ) ;
 			return res ;
 			}
 

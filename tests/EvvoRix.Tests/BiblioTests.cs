@@ -35,6 +35,14 @@ public class BiblioTests
 	}
 
 	[Fact]
+	public void MaterialDesignationStandsAfterOneSpace()
+	{
+		Assert.Equal("   Книга [Текст] : повесть. - М., 2001.", Env.Rec("2001 $aКнига$bТекст$eповесть", "210  $aМ.$d2001").GetBiblio(true));
+		Env.Format("marc21");
+		Assert.Equal("The book [Text] / J. Smith.", new Biblio(Env.Rec("24510$aThe book$h[Text]$cJ. Smith")).GetBiblioLight().Trim());
+	}
+
+	[Fact]
 	public void StandardNumbers()
 	{
 		var rec = Env.Rec("2001 $aНоты", "013  $aM-2306-7118-7", "015  $aRU-ISRN-1", "016  $aRU-ISRC-1", "210  $cМузыка");
@@ -93,11 +101,42 @@ public class BiblioTests
 	}
 
 	[Fact]
+	public void ParentPartTakesTheCallersSettings()
+	{
+		var vol = Env.Rec("2001 $aТом 1", "46100$12001 $aСобрание$17001 $aАвтор$bА. А.", "901  $tn");
+		Assert.Equal("Автор А. А.<br>   Собрание / А. А. Автор.<br>   Том 1.", vol.GetBiblioFull(false));
+		var issue = Env.Rec("2001 $a№ 3", "46100$12001 $aЖурнал$17001 $aАвтор$bА. А.", "901  $ts");
+		Assert.Equal("Автор А. А.<br>   Журнал.<br>   № 3.", issue.GetBiblioBrief(false));
+	}
+
+	[Fact]
+	public void PeriodicalIssuePartIsFinished()
+	{
+		var issue = Env.Rec("2001 $a№ 3$eспецвыпуск", "210  $d2005", "46100$12001 $aЖурнал$1210  $aМ.$cИздат$d1990-", "901  $ts");
+		Assert.Equal("   Журнал. - М. : Издат, 1990-.   № 3 : спецвыпуск. - 2005.", issue.GetBiblio(true));
+	}
+
+	[Fact]
+	public void CartographicRecordTakesThe509Heading()
+	{
+		var map = Env.Rec("2001 $aКарта мира", "509  $aМир");
+		map.RecType = "e";
+		Assert.Equal("<b>Мир</b><br>   Карта мира.", map.GetBiblio());
+	}
+
+	[Fact]
 	public void PublicationAndNames()
 	{
 		Assert.Equal("   Заглавие. - Наука, 2001.", Env.Rec("2001 $aЗаглавие", "210  $cНаука$d2001").GetBiblio(true));
 		Env.Format("marc21");
 		Assert.Equal("Conference on Things (5; 2001; Moscow).   Proceedings.",
 			new Biblio(Env.Rec("1112 $aConference on Things$n5$d2001$cMoscow", "24510$aProceedings")).GetBiblioLight());
+	}
+
+	[Fact]
+	public void Marc21FullerFormIsAddedToTheName()
+	{
+		Env.Format("marc21");
+		Assert.Equal("Smith, J. R. (John Robert).   The book / Smith, J. R. (John Robert).", new Biblio(Env.Rec("1001 $aSmith, J. R.$q(John Robert)", "24510$aThe book")).GetBiblioLight());
 	}
 }
