@@ -640,8 +640,8 @@ namespace EvvoRix
                 }
             }
 
-            string s2 = s1.Substring(15, 3);
-            if (s2 != "   ")
+            string s2 = s1.Substring(15, 3).Trim();
+            if (s2 != "")
             {
                 mtt = new MarcTag("102");
                 mtt.Add("a", s2);
@@ -1040,9 +1040,14 @@ namespace EvvoRix
                 case '8': label = "516"; break;
             }
 
-            MarcTag mt2 = new MarcTag(label);
+            // 200 is not repeatable: $d and $i go into the record's 200.
+            MarcTag mt2 = RecTo.GetTag(label);
+            if (label != "200" || mt2.IsNull())
+            {
+                mt2 = new MarcTag(label);
+                RecTo.AddTag(mt2);
+            }
             mt2.Add(code, s, false);
-            RecTo.AddTag(mt2);
         }
 
         public void Us2Rus245(MarcTag mt)
@@ -1215,10 +1220,10 @@ namespace EvvoRix
             string s008 = RecFrom.GetSubTag("0080");
             if (s008.Length > 17)
             {
-                // The creation date is "20" plus 008 yymmdd. The 2-character country code replaces
-                // the default "RU" in $a.
+                // The creation date is the century, as Us2Rus008 guesses it from yy, plus 008 yymmdd.
+                // The 2-character country code replaces the default "RU" in $a.
                 cre_dat = tt.Left(s008, 6);
-                cre_dat = "20" + cre_dat;
+                cre_dat = (cre_dat.Substring(0, 2).ToInt(0) >= 30 ? "19" : "20") + cre_dat;
                 cre_lang_code1 = s008.Substring(15, 2);
             }
 
@@ -1318,7 +1323,7 @@ namespace EvvoRix
             MarcTag mt2 = new MarcTag(indx);
             for (int i = 0; i < cc1.Length; i++)
             {
-                mt2.Add(cc2[i].ToString(), mt.GetSubTag(cc1[i]));
+                mt2.Add(cc2[i].ToString(), mt.GetSubTag(cc1[i]), true);
             }
             if (mt2.Count > 0)
                 RecTo.AddTag(mt2);
@@ -1520,7 +1525,7 @@ namespace EvvoRix
             mt2.Ind1 = ind1.ToString();
             for (int i = 0; i < from.Length; i++)
             {
-                mt2.Add(to[i].ToString(), mt.GetSubTag(from[i]));
+                mt2.Add(to[i].ToString(), mt.GetSubTag(from[i]), true);
             }
             if (!mt2.IsEmpty())
                 RecTo.AddTag(mt2);

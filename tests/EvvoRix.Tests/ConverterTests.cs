@@ -36,7 +36,7 @@ public class ConverterTests
 		Assert.Equal("700[ 1]$aТолстой$gЛев Николаевич$f1828-1910", Tags(ru, "700"));
 		Assert.Equal("210[  ]$aМ.$cНаука$d2012", Tags(ru, "210"));
 		Assert.Equal("215[  ]$a350 с.$cил.", Tags(ru, "215"));
-		Assert.Equal("606[  ]$aРусская литература$yXIX в.", Tags(ru, "606"));
+		Assert.Equal("606[  ]$aРусская литература$zXIX в.", Tags(ru, "606"));
 		Assert.Equal(ru.Select(t => t.Code).OrderBy(c => c), ru.Select(t => t.Code));
 	}
 
@@ -78,6 +78,18 @@ public class ConverterTests
 	}
 
 	[Fact]
+	public void CountryCodeFrom008IsTrimmed()
+	{
+		Assert.Equal("102[  ]$aru", Tags(ToRus("008  $0120312s2012    ru            000 0 rus d"), "102"));
+	}
+
+	[Fact]
+	public void ParallelTitleGoesIntoThe200()
+	{
+		Assert.Equal("200[1 ]$aWar and peace$dВойна и мир", Tags(ToRus("24510$aWar and peace", "24611$aВойна и мир"), "200"));
+	}
+
+	[Fact]
 	public void TitlesAndParts()
 	{
 		var us = ToUs("2001 $aПервое$aВторое$fАвтор");
@@ -114,7 +126,15 @@ public class ConverterTests
 		var subj = ToUs("600 1$aТолстой$gЛев$f1828-1910$xкритика");
 		Assert.Equal("600[1 ]$aТолстой Лев$d1828-1910$xкритика", Tags(subj, "600"));
 		var num = ToRus("0242 $aM-2306-7118-7");
-		Assert.Equal("013[  ]$aM-2306-7118-7$d$b$z", Tags(num, "013"));
+		Assert.Equal("013[  ]$aM-2306-7118-7", Tags(num, "013"));
+		Assert.Equal("024[2 ]$aM-2306-7118-7", Tags(ToUs("013  $aM-2306-7118-7"), "024"));
+	}
+
+	[Fact]
+	public void NameFormIndicatorsCarryOver()
+	{
+		Assert.Equal("600[ 1]$aTolstoy$yRussia", Tags(ToRus("6001 $aTolstoy$zRussia"), "600"));
+		Assert.Equal("110[2 ]$aОрганизация", Tags(ToUs("71002$aОрганизация"), "110"));
 	}
 
 	[Fact]
@@ -141,6 +161,12 @@ public class ConverterTests
 		var host = part.LinkTagToRec("461");
 		Assert.Equal("Толстой", host.GetSubTag("700a"));
 		Assert.Equal("Иванов", host.GetSubTag("701a"));
+	}
+
+	[Fact]
+	public void CreationDateTakesTheCenturyOf008()
+	{
+		Assert.Equal("19951231", ToRus("008  $0951231s1995    ru            000 0 rus d", "040  $aDLC").GetSubTag("801c"));
 	}
 
 	[Fact]
