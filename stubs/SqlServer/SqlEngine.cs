@@ -113,11 +113,21 @@ namespace SqlServerStub
 				return;
 			}
 			long changes = (long)Scalar("SELECT changes()");
-			if (curCmd == CmdInsert && changes > 0)
+			if (curCmd == CmdInsert && changes > 0 && HasIdentity(Tok.InsertTarget(st)))
 				run.Identity = Scalar("SELECT last_insert_rowid()");
 			if (assignVar != null)
 				run.Vars[assignVar] = Scalar(string.Format("SELECT {0} FROM {1}", assignCol, Tok.UpdateTarget(st)));
 			w.Done(doneToken, (ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount), curCmd, changes);
+		}
+
+		// An IDENTITY column is made AUTOINCREMENT by Tok.Rewrite.
+		bool HasIdentity(string table)
+		{
+			using (var cmd = new SqliteCommand("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = @t COLLATE NOCASE AND sql LIKE '%AUTOINCREMENT%'", conn))
+			{
+				cmd.Parameters.Add(new SqliteParameter("@t", table));
+				return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
+			}
 		}
 
 		object Scalar(string sql)

@@ -108,7 +108,8 @@ namespace SqlServerStub
 				{
 					bool inInsert = FirstWord(cur) == "INSERT" && !insertHasSource;
 					bool union = prev != null && (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT"));
-					if (t.Is("SELECT") && (inInsert || union))
+					bool view = prev != null && prev.Is("AS") && FirstWord(cur) == "CREATE";
+					if (t.Is("SELECT") && (inInsert || union || view))
 						insertHasSource = true;
 					else
 						flush = true;
@@ -202,6 +203,14 @@ namespace SqlServerStub
 			int upd = st.FindIndex(x => x.Is("UPDATE")), set = st.FindIndex(x => x.Is("SET")), where = st.FindIndex(x => x.Is("WHERE"));
 			string table = string.Concat(st.Skip(upd + 1).Take(set - upd - 1).Select(x => x.Text)).Trim();
 			return where < 0 ? table : table + " " + string.Concat(st.Skip(where).Select(x => x.Text));
+		}
+
+		// T of an INSERT [INTO] T statement.
+		public static string InsertTarget(List<Tok> st)
+		{
+			int i = Next(st, st.FindIndex(x => x.Is("INSERT")));
+			if (At(st, i, "INTO")) i = Next(st, i);
+			return st[i].Text.Trim('[', ']');
 		}
 
 		public static string Rewrite(List<Tok> src, Func<string, string> batchVar, string identity)

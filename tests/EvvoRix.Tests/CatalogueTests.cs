@@ -36,6 +36,13 @@ public class CatalogueTests
 	}
 
 	[Fact]
+	public void ViewCountsAsTableOrView()
+	{
+		db.conn.Exec("CREATE VIEW VDOCITEM AS SELECT DOC_ID, ITEM FROM DOC");
+		Assert.True(db.conn.IsTableOrViewExists("VDOCITEM"));
+	}
+
+	[Fact]
 	public void J13_CatalogueStorage()
 	{
 		var rec = Book("RU001", "Война и мир");

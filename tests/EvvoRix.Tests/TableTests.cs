@@ -123,6 +123,12 @@ public class TableTests
 	}
 
 	[Fact]
+	public void InsertWithoutIdentityGivesZero()
+	{
+		Assert.Equal(0, db.conn.Insert("INSERT INTO STATES (IDST, STNAME) VALUES (10, N'x')"));
+	}
+
+	[Fact]
 	public void TableColumnsComeFromTheDbAsked()
 	{
 		var other = new SqlServerStub.TdsServer(0, ":memory:");
