@@ -575,6 +575,14 @@ namespace EvvoRix
             }
             return result;
         }
+
+        // The century of an 008 date is guessed from yy: 30 or more gives "19", less gives "20".
+        // For example, "45…" gives 1945 and "12…" gives 2012.
+        static string Century(string s008)
+        {
+            return s008.Substring(0, 2).ToInt(0) >= 30 ? "19" : "20";
+        }
+
         private void Us2Rus008(MarcTag mt)
         {
             string s1 = mt.GetSubTag("0");
@@ -583,9 +591,7 @@ namespace EvvoRix
             if (s1.Length < 40)
                 return;
 
-            // The century is guessed from yy: 30 or more gives "19", less gives "20". For example,
-            // "45…" gives 1945 and "12…" gives 2012.
-            string cent = s1.Substring(0, 2).ToInt(0) >= 30 ? "19" : "20";
+            string cent = Century(s1);
             char[] c1 = s1.ToCharArray();
             MarcTag mtt = new MarcTag("100");
 
@@ -1220,10 +1226,10 @@ namespace EvvoRix
             string s008 = RecFrom.GetSubTag("0080");
             if (s008.Length > 17)
             {
-                // The creation date is the century, as Us2Rus008 guesses it from yy, plus 008 yymmdd.
-                // The 2-character country code replaces the default "RU" in $a.
+                // The creation date is the century plus 008 yymmdd. The 2-character country code
+                // replaces the default "RU" in $a.
                 cre_dat = tt.Left(s008, 6);
-                cre_dat = (cre_dat.Substring(0, 2).ToInt(0) >= 30 ? "19" : "20") + cre_dat;
+                cre_dat = Century(cre_dat) + cre_dat;
                 cre_lang_code1 = s008.Substring(15, 2);
             }
 

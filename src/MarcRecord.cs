@@ -92,13 +92,19 @@ namespace EvvoRix
                 Add(new MarcTag(str.Substring(p, p0 - p)));
                 p = p0 + 1;
             }
+            TypeFromLeader();
+            ResetModify();
+        }
+
+        // RecType and BibLevel from leader[6] and [7] (tag 000), where they are set.
+        void TypeFromLeader()
+        {
             string MarcLeader = GetSubTag("0000");
             if (MarcLeader.Length > 7)
             {
                 if (MarcLeader[6] != ' ') RecType = MarcLeader[6].ToString();
                 if (MarcLeader[7] != ' ') BibLevel = MarcLeader[7].ToString();
             }
-            ResetModify();
         }
 
         public string Unparse()
@@ -1193,11 +1199,7 @@ namespace EvvoRix
                 var leader = tt.Elem(xml_top, "leader");
                 if (tt.IsOn(leader))
                     rec.SetSubTag("0000", leader);
-                if (leader.Length > 7)
-                {
-                    if (leader[6] != ' ') rec.RecType = leader[6].ToString();
-                    if (leader[7] != ' ') rec.BibLevel = leader[7].ToString();
-                }
+                rec.TypeFromLeader();
                 foreach (var field in xml_top.Elements("controlfield"))
                 {
                     rec.AddSubTag(tt.Attr(field, "tag") + "0", field.Value, true);
