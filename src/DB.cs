@@ -216,8 +216,8 @@ namespace EvvoRix {
         }
 
         /// <summary>
-        /// Column 0 must be int; NULL values are skipped. Returns an empty list when the query
-        /// fails.
+        /// Column 0 is converted to int; NULL values are skipped. Returns an empty list when the
+        /// query fails.
         /// </summary>
         public List<int> GetIntList(string query) {
             lock (lockObj) {
@@ -229,7 +229,7 @@ namespace EvvoRix {
 
                 while (rs.Read()) {
                     if (!rs.IsDBNull(0)) {
-                        ls.Add((int)rs[0]);
+                        ls.Add(Convert.ToInt32(rs[0]));
                     }
                 }
                 rs.Close();
@@ -338,9 +338,7 @@ namespace EvvoRix {
         }
 
         public Dictionary<string, object> LoadRowToDict(string query) {
-            // Locks conn.lockObj, the lock of the connection returned by the delegate, which need
-            // not be this instance.
-            lock (conn.lockObj) {
+            lock (lockObj) {
                 Dictionary<string, object> props = new Dictionary<string, object>();
                 SqlDataReader rs = this.rs(query);
                 if (rs == null) {
@@ -351,9 +349,9 @@ namespace EvvoRix {
                     return props;
                 }
                 for (int i = 0; i < rs.FieldCount; ++i) {
-                    // Column names become keys. Duplicate names in the select list make
-                    // Dictionary.Add throw.
-                    props.Add(rs.GetName(i), rs[i]);
+                    // Column names become keys. Of duplicate names in the select list, the last
+                    // one is kept.
+                    props[rs.GetName(i)] = rs[i];
                 }
                 rs.Close();
                 return props;
@@ -361,8 +359,8 @@ namespace EvvoRix {
         }
 
         /// <summary>
-        /// Matches columns to public properties by exact name. Date columns must hold float day
-        /// numbers, because the double cast throws for other types. Booleans are set only from int
+        /// Matches columns to public properties by exact name. Date columns must hold dates or float
+        /// day numbers, because the double cast throws for other types. Booleans are set only from int
         /// values, and other property types are left unchanged. Returns false when no row is found,
         /// leaving obj untouched.
         /// </summary>
@@ -379,7 +377,7 @@ namespace EvvoRix {
                 }
 
                 if (pi.PropertyType.Name == "DateTime") {
-                    val = DateTime.FromOADate((double)val);
+                    val = val is DateTime ? val : DateTime.FromOADate((double)val);
                     pi.SetValue(obj, val, null);
                 } else if (pi.PropertyType.Name == "Boolean") {
                     if (val.GetType().Name.ToLower() == "int32") {
@@ -407,7 +405,7 @@ namespace EvvoRix {
                 }
 
                 if (fi.FieldType.Name == "DateTime") {
-                    val = DateTime.FromOADate((double)val);
+                    val = val is DateTime ? val : DateTime.FromOADate((double)val);
                     fi.SetValue(obj, val);
                 } else if (fi.FieldType.Name == "Boolean") {
                     if (val.GetType().Name.ToLower() == "int32") {
@@ -436,7 +434,7 @@ namespace EvvoRix {
             string val = "";
             switch (mi.FieldType.Name) {
                 case "String":
-                    val = mi.GetValue(obj).ToString().ToSql();
+                    val = ((string)mi.GetValue(obj)).ToSql();
                     break;
                 case "Int32":
                     val = mi.GetValue(obj).ToString();
@@ -460,7 +458,7 @@ namespace EvvoRix {
             string val = "";
             switch (pi.PropertyType.Name) {
                 case "String":
-                    val = pi.GetValue(obj).ToString().ToSql();
+                    val = ((string)pi.GetValue(obj)).ToSql();
                     break;
                 case "Int32":
                     val = pi.GetValue(obj).ToString();
@@ -558,9 +556,10 @@ namespace EvvoRix {
         }
 
         /// <summary>
-        /// Sets every public field of obj. A string cond is used as a raw WHERE clause. For an
-        /// object cond, each field gives an equality test, or "is null" when it renders as null (an
-        /// empty string or unset date). With no cond, every row of the table is updated.
+        /// Sets every public field of obj, skipping those of a type that renders no value. A string
+        /// cond is used as a raw WHERE clause. For an object cond, each field gives an equality test,
+        /// or "is null" when it renders as null (an empty string or unset date). With no cond, every
+        /// row of the table is updated.
         /// </summary>
         public int Update(string table, object obj, object cond = null) {
             List<string> columns = new List<string>();
@@ -568,6 +567,8 @@ namespace EvvoRix {
 
             foreach (var fi in obj.GetType().GetFields()) {
                 string val = GetFieldValue(fi, obj);
+                if (tt.IsOff(val))
+                    continue;
                 columns.Add(fi.Name + " = " + val);
             }
 

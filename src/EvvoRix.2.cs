@@ -374,6 +374,9 @@ namespace EvvoRix
 			else if (obj is string)
 				value = tt.ToPrice((string)obj);
 
+			else
+				value = tt.ToDouble(obj.ToString());
+
 			if (value <= 0)
 				return strEmpty;
 
@@ -474,6 +477,10 @@ namespace EvvoRix
 					  ||
 					    property.PropertyType.IsEnum)
 				{
+					if (property.PropertyType.Name == "Int32" && !(value is int))
+						value = AsInt(property.Name);
+					else if (property.PropertyType.Name == "Double" && !(value is double))
+						value = AsDouble(property.Name);
 					property.SetValue(obj, value, null);
 				}
 			}
@@ -494,7 +501,8 @@ namespace EvvoRix
 
 				if (field.FieldType.Name == "DateTime")
 				{
-					value = DateTime.FromOADate((double)value);
+					if (!(value is DateTime))
+						value = DateTime.FromOADate((double)value);
 					field.SetValue(obj, value);
 				}
 
@@ -513,6 +521,10 @@ namespace EvvoRix
 					  || field.FieldType.Name == "Int32"
 					  || field.FieldType.Name == "Double")
 				{
+					if (field.FieldType.Name == "Int32" && !(value is int))
+						value = AsInt(field.Name);
+					else if (field.FieldType.Name == "Double" && !(value is double))
+						value = AsDouble(field.Name);
 					field.SetValue(obj, value);
 				}
 			}
@@ -834,7 +846,7 @@ namespace EvvoRix
 			StringBuilder sb = new StringBuilder();
 			foreach (var td in this)
 			{
-				sb.AppendFormat("<td>{0}</td>", td.ToStr());
+				sb.AppendFormat("<td>{0}</td>", td.ToStr().EncodeHtmlData());
 			}
 
 			string str = string.Format("<tr>{0}</tr>", sb.ToString());
@@ -957,7 +969,7 @@ namespace EvvoRix
 				if (bIgnoreOff && !qi.IsOn())
 					continue;
 
-				jo.Add(qi.Key, JToken.FromObject(qi.Val));
+				jo.Add(qi.Key, qi.Val == null ? JValue.CreateNull() : JToken.FromObject(qi.Val));
 			}
 
 			return jo;

@@ -80,6 +80,7 @@ namespace EvvoRix
 						}
 					} catch (Exception x) {
 						tt.Logout (x.Message, "QData.Load", "", query);
+						res.Clear ();
 					} finally {
 						r.Close ();
 						
@@ -233,7 +234,7 @@ namespace EvvoRix
             		if (j > 0)
             			fld.Append (",");
            			fld.AppendFormat ("\"{0}\":\"{1}\"", "c" + j.ToString (), qi.ToStr ().Replace ("\\", "\\\\")
-						.Replace ("\"", "\\\""));
+						.Replace ("\"", "\\\"").Replace ("\r", "").Replace ("\n", ""));
             		
            		}
             	res.Append("{" + fld.ToString() + "}");

@@ -96,7 +96,7 @@ namespace EvvoRix
 			if (this.Val is String)
 				Val = tt.ToDouble((string)Val);
 			else
-				Val = 0d;
+				Val = tt.ToDouble(Convert.ToString(Val));
 			
 			Type = this.Val.GetType().Name;
 			return true;
@@ -114,7 +114,7 @@ namespace EvvoRix
 			if (this.Val is String)
 				Val = tt.ToInt((string)Val, 0);
 			else
-				Val = 0;
+				Val = (int)tt.ToDouble(Convert.ToString(Val));
 			
 			Type = "Int32";
 			return true;
@@ -139,7 +139,7 @@ namespace EvvoRix
 					Val = tt.ToDouble((string) Val);
 			}
 			else 
-			{DateTime	dt = DateTime.MinValue;
+			{DateTime	dt = Val is DateTime ? (DateTime)Val : DateTime.MinValue;
 				Val= dt.ToOADate();
 			}
 			

@@ -169,4 +169,43 @@ public class QueryTests
 		Assert.Equal("Int32", q.AsItem("INT1").Type);
 		Assert.Equal("Double", q.AsItem("PRICE").Type);
 	}
+
+	[Fact]
+	public void ConversionsKeepValuesThatAreNotStrings()
+	{
+		var q = new QRow();
+		q.Add("N", 7); q.Add("D", 40.0, "Double"); q.Add("REGDATE", new System.DateTime(2020, 1, 2), "DateTime"); q.Add("PRICE", 12.5m, "Decimal");
+		q.ConvertToDouble("N").ConvertToInt("D").ConvertToDate("REGDATE");
+		Assert.Equal(7d, q.AsObject("N"));
+		Assert.Equal(40, q.AsObject("D"));
+		Assert.Equal(new System.DateTime(2020, 1, 2), q.AsDateTime("REGDATE"));
+		Assert.Equal(tt.ToStr(12.5, true, true), q.AsPrice("PRICE"));
+	}
+
+	[Fact]
+	public void OutputsEncodeMarkupLineBreaksAndNulls()
+	{
+		var qd = new QData();
+		var r = qd.Append("NAME", "<b>a\nb</b>");
+		r.AddObject("NOTE", null);
+		Assert.Contains("<td>&lt;b&gt;a", qd.ToHtmlTable());
+		Assert.Contains("\"c0\":\"<b>ab</b>\"", qd.ToJavaScriptArrayN());
+		Assert.Contains("\"NOTE\": null", r.ToJson());
+	}
+
+	public class Card { public System.DateTime REGDATE; public int MAXORDER; }
+	public class CardProps { public int MAXORDER { get; set; } public double PRICE { get; set; } }
+
+	[Fact]
+	public void RowsFillObjectsFromOtherTypes()
+	{
+		var p = new CardProps();
+		QRow.LoadFromJson("{\"MAXORDER\":\"3\",\"PRICE\":\"2.5\"}").ToProperties(p);
+		Assert.Equal(new object[] { 3, 2.5 }, new object[] { p.MAXORDER, p.PRICE });
+		var c = new Card();
+		var r = new QRow();
+		r.Add("REGDATE", new System.DateTime(2020, 1, 2), "DateTime"); r.Add("MAXORDER", "4");
+		r.ToMembers(c);
+		Assert.Equal(new object[] { new System.DateTime(2020, 1, 2), 4 }, new object[] { c.REGDATE, c.MAXORDER });
+	}
 }

@@ -139,4 +139,16 @@ public class TableTests
 		Assert.Equal(new[] { "DOC_ID", "UID" }, db.conn.GetTableColumns("DOCREF"));
 		other.Stop();
 	}
+
+	public class CodeFlag { public int MAXORDER; public bool DEBT; public string TITLE; }
+
+	[Fact]
+	public void NullStringsAndFieldsOfOtherTypes()
+	{
+		var d = db.conn;
+		Assert.Equal(1, d.Insert("RDRCODE", new { NAME = "STUD", TITLE = (string)null }));
+		Assert.Equal(1, d.Update("RDRCODE", new CodeFlag { MAXORDER = 5, DEBT = true }, new NameCond { NAME = "STUD" }));
+		Assert.Equal(5, RdrCodeDef.LoadByName("STUD").MAXORDER);
+		Assert.Equal(1, d.Remove("RDRCODE", new CodeCond { NAME = "STUD" }));
+	}
 }
