@@ -46,7 +46,7 @@ namespace EvvoRix {
 		}
 
 		public void Clear() {
-			IDP = STATUS = 0;
+			IDP = STATUS = BRANCH_ID = 0;
 			SHORTNAME = "";
 			aIds = new List<int>();
 		}

@@ -82,6 +82,7 @@ namespace EvvoRix
         //=====================================================================================================================//
         public int OrderBook(int idp, ReaderDef rdr, bool testOnly = false)
         {
+            if (IsEmpty()) return -1;                                           // Нет записи: пунктов нет
             // -9 (already pre-selected) is checked only in test mode, so a real order still goes
             // through for a pre-selected book.
             if (testOnly && IsDocSelected(rdr.RDR_ID)) return -9;

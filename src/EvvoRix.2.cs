@@ -1123,6 +1123,7 @@ namespace EvvoRix
 		{
 			AddRange(qr);
 			Code = new ReaderCode();
+			IdpList = new List<int> { 0 }; IdsList = new List<int> { 0 };
 
 			if (tt.IsOff(this.RdrId))
 				return;
@@ -1175,6 +1176,7 @@ namespace EvvoRix
 		public void ResetDebt()
 		{
 			debtCount = null;
+			debtor = null;
 		}
 
 		public int HandCount

@@ -139,6 +139,7 @@ namespace EvvoRix {
         /// stored as null.
         /// </summary>
         public void BSLogout(BSDef bs) {
+			Clear();
 			OpCode = (int) StatCode.SetBookState;
 			this.str1 = bs.RDR_ID;
 			if (bs.DOC_ID > 0) 	this.int1 = bs.DOC_ID;

@@ -23,6 +23,7 @@ namespace EvvoRix
 		public delegate string MPPropFunc(string name, string dVal = "", int staffId = -1);
 
 		static public List<ErrorBlock> aErr = null;
+		static readonly object errLock = new object();
 
 		public const string deny			= "Отказано в доступе.";
 		public const string errop			= "Произошла ошибка во время выполнения операции!";
@@ -68,12 +69,11 @@ namespace EvvoRix
 
 		static public void AddErrorMessage( string msg, string method = "", string note = "", string query = "", string strDate = "" )
 		{
-			if( aErr == null )
-				aErr = new List<ErrorBlock>();
-
-			// The list is created before the lock because the lock needs the list object itself.
-			lock( aErr )
+			lock( errLock )
 			{
+				if( aErr == null )
+					aErr = new List<ErrorBlock>();
+
 				aErr.Add( new ErrorBlock()
 				{
 					Method = method,
@@ -804,7 +804,7 @@ namespace EvvoRix
 			PropertyInfo[] pis = obj.GetType().GetProperties();
 			foreach( PropertyInfo pi in pis )
 			{
-				nvc.Add( pi.Name, pi.GetValue( obj ).ToString() );
+				nvc.Add( pi.Name, Convert.ToString( pi.GetValue( obj ) ) );
 			}
 
 			return nvc;
@@ -1120,8 +1120,8 @@ namespace EvvoRix
 			{
 				// A missing registry key makes OpenSubKey return null. The resulting exception is
 				// caught and falls back to octet-stream.
-				string rstr = Registry.ClassesRoot.OpenSubKey( "." + fileextension ).GetValue( "Content Type", "application/octet-stream" ).ToString();
-				return rstr;
+				using( RegistryKey key = Registry.ClassesRoot.OpenSubKey( "." + fileextension ) )
+					return key.GetValue( "Content Type", "application/octet-stream" ).ToString();
 			}
 			catch
 			{
@@ -1303,8 +1303,10 @@ namespace EvvoRix
 			string s = "";
 
 			string src = str;
+			// A space between digits separates thousands and is dropped.
 			for( int i = 0; i < src.Length; ++i )
-				s += ( Char.IsDigit( src[ i ] ) ? src[ i ].ToString() : "." );
+				if( !( Char.IsWhiteSpace( src[ i ] ) && i > 0 && i + 1 < src.Length && Char.IsDigit( src[ i - 1 ] ) && Char.IsDigit( src[ i + 1 ] ) ) )
+					s += ( Char.IsDigit( src[ i ] ) ? src[ i ].ToString() : "." );
 
 			List<string> list = s.ToList( ".", true );
 			if( list.Count() == 0 )

@@ -31,6 +31,9 @@ public class CirculationTests
 		var r2 = new ReaderData("R2");
 		Assert.Equal(new object[] { 1, false, false }, new object[] { r2.DebtCount, r2.Debtor, r2.DenyOrder });
 		Assert.True(r2.IsDebtor(true));
+		QRow.Exec("UPDATE BOOKSTATES SET STATE=5 WHERE RDR_ID=N'R1'");
+		r1.ResetDebt();
+		Assert.False(r1.Debtor);
 
 		Assert.Equal("STUD", RdrCodeDef.Load(1).NAME);
 		Assert.Equal(5, RdrCodeDef.LoadByName("FREE").MAXORDER);
@@ -54,6 +57,7 @@ public class CirculationTests
 	{
 		var r9 = new ReaderData("R9");
 		Assert.Equal(new object[] { 0, false, false }, new object[] { r9.HandCount, r9.Debtor, r9.DenyOrder });
+		Assert.Equal(new[] { 0 }, r9.IdpList);
 	}
 
 	[Fact]
@@ -156,6 +160,7 @@ public class CirculationTests
 		var doc = new DocDef(docId);
 		Assert.Equal(-1, doc.OrderBook(roomP, rdr));
 		Assert.Equal(-1, doc.OrderBook(farP, rdr));
+		Assert.Equal(-1, DocDef.OrderTest(999, idp, rdr));
 
 		int last = Seed.Doc("Последний");
 		Seed.Inv(last, ab);

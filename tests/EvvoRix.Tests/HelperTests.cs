@@ -69,6 +69,8 @@ public class HelperTests
 		Assert.Equal("key", "key=val".Div1("="));
 		Assert.Equal("val", "key=val".Div2("="));
 		Assert.Equal(12, "12abc".ToInt());
+		Assert.Equal(1234.5, "1 234,50 руб.".ToPrice());
+		Assert.Equal("", tt.PropertiesToCollection(new { A = (string)null })["A"]);
 		Assert.Equal(5, "-5".ToInt(5));
 		Assert.True("да".ToBool());
 		Assert.Equal("N'%ab[_]c%'", "*ab_c".ForLike());

@@ -27,6 +27,12 @@ public class TableTests
 		new MarcStat().Logout();
 		MarcStat.GetUser = null;
 		Assert.Equal(new[] { "Web", "librarian", "admin" }, QRow.GetStringList("SELECT USERNAME FROM MARCSTAT ORDER BY ID"));
+
+		var bsLog = new MarcStat();
+		bsLog.BSLogout(new BSDef { RDR_ID = "R1", DOC_ID = 3, INV_ID = 5, STATE = BS.ORDER, RETDATE = new DateTime(2024, 2, 3) });
+		bsLog.BSLogout(new BSDef { RDR_ID = "R2", DOC_ID = 4, STATE = BS.ORDER });
+		var last = QRow.Load("SELECT * FROM MARCSTAT WHERE STR1=N'R2'");
+		Assert.True(last.IsNull("INT3") && last.IsNull("DATE1"));
 	}
 
 	[Fact]
