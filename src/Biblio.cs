@@ -952,7 +952,7 @@ namespace EvvoRix
 					if ( strs . Count > 0 )
 						{
 						for ( int i = 0 ; i < strs . Count ; i++ )
-							sVal2 . Add ( "ISSN " + strs [ i ] + otmenen ) ;
+							sVal2 . Add ( "ISSN " + strs [ i ] + err ) ;
 						}
 
 					strs = marcTag . GetSubTags ( "z" ) ;

@@ -1125,7 +1125,7 @@ namespace EvvoRix
             var sinfo = new List<string>();
             var ids = SysApi.GetIdsListForBp(idp);
             if (ids.Count() > 0)
-                sinfo = QRow.GetStringList("SELECT DISTINCT SHELF FROM INV WHERE DOC_ID={0} AND SIGLA_ID IN({1}) AND (SHELF IS NOT NULL OR SHELF <> N'')", DocId, tt.ToIn(ids, ", ", "0"));
+                sinfo = QRow.GetStringList("SELECT DISTINCT SHELF FROM INV WHERE DOC_ID={0} AND SIGLA_ID IN({1}) AND (SHELF IS NOT NULL AND SHELF <> N'')", DocId, tt.ToIn(ids, ", ", "0"));
             var s = GetShelfCode();
             if (tt.IsOn(s) && sinfo.IndexOf(s) < 0)
                 sinfo.Add(s);
@@ -1143,7 +1143,7 @@ namespace EvvoRix
             var swBook = GetShelfCode();
             var swInv = new List<string>();
             if (pInv > 0)
-                swInv = QRow.GetStringList("SELECT DISTINCT SHELF FROM INV WHERE DOC_ID={0} AND (SHELF IS NOT NULL OR SHELF <> N'')", DocId);
+                swInv = QRow.GetStringList("SELECT DISTINCT SHELF FROM INV WHERE DOC_ID={0} AND (SHELF IS NOT NULL AND SHELF <> N'')", DocId);
             if (tt.IsOn(swBook) && (pInv == 0 || pInv == 2 || (pInv == 1 && swInv.Count() == 0))) swInv.Add(swBook);
             return swInv;
         }

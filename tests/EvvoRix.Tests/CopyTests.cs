@@ -44,6 +44,7 @@ public class CopyTests
 		Assert.Equal(2, t993.Count);
 		Assert.Equal(new[] { "КСУ1", "INV-1", "АБ", "1" }, new[] { "c", "e", "f", "m" }.Select(c => t993[0].GetSubTag(c)));
 		Assert.Equal("П2", t993[1].GetSubTag("y"));
+		QRow.Exec("UPDATE INV SET SHELF=N'' WHERE INV_ID={0}", invId);
 		Assert.Equal(new[] { "Ш1" }, rec.GetShelfCodesByBP(idp));
 		Env.Props["BiblioParams.ShowShelfCode"] = "2";
 		Assert.Equal(new[] { "П2", "Ш1" }, rec.GetShelfList());
