@@ -375,7 +375,7 @@ namespace EvvoRix
 				value = tt.ToPrice((string)obj);
 
 			else
-				value = tt.ToDouble(obj.ToString());
+				value = AsDouble(index);
 
 			if (value <= 0)
 				return strEmpty;

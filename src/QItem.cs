@@ -93,10 +93,7 @@ namespace EvvoRix
 			if (this.Val is Double)
 				return true;
 			 
-			if (this.Val is String)
-				Val = tt.ToDouble((string)Val);
-			else
-				Val = tt.ToDouble(Convert.ToString(Val));
+			Val = tt.ToDouble(Convert.ToString(Val));
 			
 			Type = this.Val.GetType().Name;
 			return true;
