@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using EvvoRix;
 
 namespace EvvoRix {
 	public static class EvvoRix {

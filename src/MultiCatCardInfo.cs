@@ -1,13 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Runtime.Remoting.Messaging;
-using System.Web;
-using System.Xml.Serialization;
-using System.Security.Policy;
 
 namespace EvvoRix
 {

@@ -1,15 +1,11 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 using System.Text;
-
-using System.Data;
 using System.Data.SqlClient;
 
 using System.Xml.Linq;
-using Newtonsoft.Json;
 
 
 namespace EvvoRix

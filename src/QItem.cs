@@ -1,10 +1,5 @@
 using System;
 
-
-
-using System.Data.SqlClient;
-using Newtonsoft.Json;
-
 namespace EvvoRix
 {
 	public class QItem

@@ -1,18 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Design.Serialization;
-using System.Data;
-using System.Data.SqlClient;
-using System.Linq;
-using System.Net.Http;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Security.Principal;
 using System.Text;
 using System.Web;
-using System.Web.UI;
 using System.Xml;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace EvvoRix

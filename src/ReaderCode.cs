@@ -1,9 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Web;
-using System.Xml.Serialization;
-
 public class ReaderCode
 {
     /// <summary>

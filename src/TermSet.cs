@@ -1,16 +1,5 @@
-using System;
-using System.Data.Common;
-using System.Data.SqlClient;
-using System.Data.OleDb;
-
-using Newtonsoft.Json;
 using System.Collections.Generic;
-using System.Data.Odbc;
-using System.Linq;
-using System.Net.Mail;
-using System.Net.Http;
 using System.Text;
-using System.Web;
 namespace EvvoRix
 {
 	// For dicts we want a sorted list of the values.

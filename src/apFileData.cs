@@ -1,7 +1,3 @@
-using System.Web;
-using System.Net.Http;
-using System.Net.Http.Headers;
-
 namespace EvvoRix
 {
     public class apFileData

@@ -8,12 +8,10 @@ using System.Collections.Specialized;
 using System.Globalization;
 using System.Xml.Linq;
 using System.IO;
-using System.Xml.Serialization;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Net.Http;
 
 namespace EvvoRix
 {
