@@ -13,7 +13,7 @@ public class BiblioTests
 	}
 
 	[Fact]
-	public void J4_Descriptions()
+	public void Descriptions()
 	{
 		Env.Props["BiblioParams.AreaOfNotes.rusmarc"] = "300a";
 		var rec = RuBook();

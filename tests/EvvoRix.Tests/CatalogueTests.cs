@@ -12,7 +12,7 @@ public class CatalogueTests
 	}
 
 	[Fact]
-	public void J12_ConnectionAndSchema()
+	public void ConnectionAndSchema()
 	{
 		var d = db.conn;
 		Assert.True(d.IsConnected());
@@ -43,7 +43,7 @@ public class CatalogueTests
 	}
 
 	[Fact]
-	public void J13_CatalogueStorage()
+	public void CatalogueStorage()
 	{
 		var rec = Book("RU001", "Война и мир");
 		Assert.True(rec.SaveRec());
@@ -79,7 +79,7 @@ public class CatalogueTests
 	}
 
 	[Fact]
-	public void J14_IndexLookupsAndHierarchy()
+	public void IndexLookupsAndHierarchy()
 	{
 		var set = Book("SET1", "Собрание сочинений");
 		set.BibLevel = "v";

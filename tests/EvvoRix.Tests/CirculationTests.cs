@@ -8,7 +8,7 @@ public class CirculationTests
 	public CirculationTests() { Env.Database(); }
 
 	[Fact]
-	public void J17_Readers()
+	public void Readers()
 	{
 		Seed.Code("STUD", 2, 1);
 		Seed.Code("FREE", 5, 0);
@@ -61,7 +61,7 @@ public class CirculationTests
 	}
 
 	[Fact]
-	public void J18_BookStates()
+	public void BookStates()
 	{
 		Assert.False(new BSDef { IDP = 1, DOC_ID = 1, STATE = BS.ORDER, CHSDATE = DateTime.Now }.Insert());
 		Assert.False(new BSDef { RDR_ID = "R1", IDP = 1, DOC_ID = 1, CHSDATE = DateTime.Now }.Insert());
@@ -114,7 +114,7 @@ public class CirculationTests
 	}
 
 	[Fact]
-	public void J19_OrderingABook()
+	public void OrderingABook()
 	{
 		Library();
 		int docId = Seed.Doc("Книга");

@@ -23,7 +23,7 @@ public class ConverterTests
 	}
 
 	[Fact]
-	public void J8_Marc21BookToRusmarc()
+	public void Marc21BookToRusmarc()
 	{
 		var ru = ToRus("000  $000000nam  2200000 a 4500", "001  $0US1", "008  $0120312s2012    ru a          000 0 rus d",
 			"020  $a978-5-02-000000-1$c350 р.", "1001 $aТолстой, Лев Николаевич$d1828-1910", "24510$aВойна и мир$bроман$cЛев Толстой",
@@ -41,7 +41,7 @@ public class ConverterTests
 	}
 
 	[Fact]
-	public void J8_RusmarcBookToMarc21()
+	public void RusmarcBookToMarc21()
 	{
 		var us = ToUs("001  $0RU1", "010  $a978-5-02-000000-1$d350 р.", "100  $a20120312d2012    k  y0rusy0189    ca", "1010 $arus", "102  $aRU",
 			"2001 $aВойна и мир$eроман$fЛев Толстой", "210  $aМ.$cНаука$d2012", "215  $a350 с.$cил.", "606  $aРусская литература$yРоссия",

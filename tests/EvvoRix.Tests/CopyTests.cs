@@ -8,7 +8,7 @@ public class CopyTests
 	public CopyTests() { Env.Database(); }
 
 	[Fact]
-	public void J15_Copies()
+	public void Copies()
 	{
 		int docId = Seed.Doc("Война и мир", "Ш1");
 		int ab = Seed.Sigla("АБ"), cz = Seed.Sigla("ЧЗ");
@@ -60,7 +60,7 @@ public class CopyTests
 	}
 
 	[Fact]
-	public void J16_ServicePointsAndSigla()
+	public void ServicePointsAndSigla()
 	{
 		int ab = Seed.Sigla("АБ"), store = Seed.Sigla("ХР", 1), cz = Seed.Sigla("ЧЗ");
 		int idp = Seed.Point("Абонемент", 0, 0, ab, store);

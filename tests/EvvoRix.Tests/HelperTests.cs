@@ -10,7 +10,7 @@ public class HelperTests
 	public HelperTests() { Env.Format("rusmarc"); }
 
 	[Fact]
-	public void J5_CatalogueCardSplitsAtDelimiters()
+	public void CatalogueCardSplitsAtDelimiters()
 	{
 		string a = new string('а', 30), b = new string('б', 30), c = new string('в', 30);
 		var card = new MultiCatCardInfo(a + ". - " + b + ", " + c, 50, 25, 9);
@@ -21,7 +21,7 @@ public class HelperTests
 	}
 
 	[Fact]
-	public void J6_ClassificationGroupedBySource()
+	public void ClassificationGroupedBySource()
 	{
 		Env.Props["BiblioParams.CodeTypes"] = "bbk:ББК,udc:УДК";
 		BbkEx.Current = null;
@@ -31,7 +31,7 @@ public class HelperTests
 	}
 
 	[Fact]
-	public void J7_DictionaryTerms()
+	public void DictionaryTerms()
 	{
 		var rec = Env.Rec("2001 $aВойна и мир", "700 1$aТолстой", "610  $aроман; война$aистория", "610  $aроман");
 		var a = new TermSet(rec);
@@ -50,7 +50,7 @@ public class HelperTests
 	}
 
 	[Fact]
-	public void J11_Helpers()
+	public void Helpers()
 	{
 		var dt = new DateTime(2024, 5, 6, 7, 8, 9, 700);
 		Assert.Equal("20240506070809.7", tt.GetMarcDate(dt));

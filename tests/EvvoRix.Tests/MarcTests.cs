@@ -14,7 +14,7 @@ public class MarcTests
 	}
 
 	[Fact]
-	public void J1_RecordEditing()
+	public void RecordEditing()
 	{
 		var rec = Book();
 		var copy = new MarcRecord(rec.Unparse());
@@ -56,7 +56,7 @@ public class MarcTests
 	}
 
 	[Fact]
-	public void J2_Iso2709()
+	public void Iso2709()
 	{
 		var rec = Book();
 		string iso = rec.DocToMarc(false);
@@ -78,7 +78,7 @@ public class MarcTests
 	}
 
 	[Fact]
-	public void J3_MarcXml()
+	public void MarcXml()
 	{
 		var rec = Book();
 		rec.SetSubTag("0000", "00000nam  2200217   4500");

@@ -18,7 +18,7 @@ public class PlagiarismTests
 	const string Text = "Все счастливые семьи похожи друг на друга, каждая несчастливая семья несчастлива по-своему.";
 
 	[Fact]
-	public void J23_PlagiarismCheck()
+	public void PlagiarismCheck()
 	{
 		var service = new AntiplagiatStub.AntiplagiatService(FreePort());
 		service.Start();

@@ -8,7 +8,7 @@ public class QueryTests
 	public QueryTests() { Env.Format("rusmarc"); }
 
 	[Fact]
-	public void J9_QueryConditions()
+	public void QueryConditions()
 	{
 		var q = QQuery.Set("NAME", "O'Neil").Append("AGE", qop.ge, 30).Append("NOTE", qop.isnull, null);
 		q.AppendOrderBy("NAME").AppendOrderBy("AGE", qdir.desc);
@@ -67,7 +67,7 @@ public class QueryTests
 	}
 
 	[Fact]
-	public void J10_TypedRowsAndTables()
+	public void TypedRowsAndTables()
 	{
 		var qd = People();
 		qd.ForEach(r => r.Norm());

@@ -8,7 +8,7 @@ public class TableTests
 	public TableTests() { Env.Database(); }
 
 	[Fact]
-	public void J20_StatisticsLog()
+	public void StatisticsLog()
 	{
 		var st = new MarcStat { OpCode = (int)MarcStat.StatCode.DocCreate, str1 = "bn", int2 = 7, date1 = new DateTime(2024, 1, 2), Item = "rec" };
 		MarcStat.GetUser = null;
@@ -36,7 +36,7 @@ public class TableTests
 	}
 
 	[Fact]
-	public void J21_JobQueue()
+	public void JobQueue()
 	{
 		LTProc.RebuildDict("authors");
 		LTProc.RefreshAllDicts(5);
@@ -68,7 +68,7 @@ public class TableTests
 	public class NameCond { public string NAME; }
 
 	[Fact]
-	public void J22_GenericTableAccess()
+	public void GenericTableAccess()
 	{
 		var q = new QRow("SIGLAS");
 		q["SHORTNAME"] = "АБ";
