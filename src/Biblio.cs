@@ -703,7 +703,7 @@ namespace EvvoRix
 			/// <summary>
 			/// Формирование заголовка 200(245)
 			/// </summary>
-			string str = Rec . GetSubTags ( mf . URT ( "245a" , "200a" ) , s_semc ) ;
+			string str = Rec . GetSubTags ( mf . TagTitle , s_semc ) ;
 			if ( mf . RUSMARC && docType == "s" )
 				str = Rec . GetAllLinkedSubTags ( "461200a" ) . ToStr ( ". " ) . MT ( str , " " ) ;
 
@@ -1317,7 +1317,7 @@ namespace EvvoRix
 					}
 				}
 
-			res += Rec . GetSubTags ( mf . URT ( "245a" , "200a" ) , "; " ) ;
+			res += Rec . GetSubTags ( mf . TagTitle , "; " ) ;
 			if ( mf . RUSMARC )
 				res = res . Append ( Rec . GetSubTags ( "200d" , " = " ) , " = " ) ;
 			else

@@ -168,7 +168,7 @@ namespace EvvoRix
             if (scode.Length < 4)
                 return null;
             MarcTag mtag = GetTag(tt.Left(scode, 3));
-            return !mtag.IsEmpty() ? mtag.GetMarcSubTag(scode.Substring(3, 1)) : (MarcSubtag)null;
+            return !mtag.IsEmpty() ? mtag.GetMarcSubTag(scode.Substring(3, 1)) : null;
         }
 
         public void SetSubTag(string stag, string val)
@@ -212,12 +212,12 @@ namespace EvvoRix
 
         public int DeleteAllSubTagsWithValue(string stag, string val)
         {
-            int num = 0;
+            int removed = 0;
             if (!MarcTag.IsSubtag(stag, false))
-                return num;
+                return removed;
             List<MarcTag> tagList = GetTags(stag.Substring(0, 3));
             if (tagList.Count() == 0)
-                return num;
+                return removed;
             string code = stag.Substring(3, 1);
             int i;
             foreach (MarcTag mtag in tagList)
@@ -229,12 +229,12 @@ namespace EvvoRix
                     {
                         mtag.RemoveAt(i);
                         Modify = true;
-                        ++num;
+                        ++removed;
                     }
                 }
             }
             RemoveEmptyTags();
-            return num;
+            return removed;
         }
 
         public MarcTag DeleteTag(string code)
@@ -282,17 +282,17 @@ namespace EvvoRix
 
         public List<string> GetAllSubTags(string stags)
         {
-            List<string> stringList = new List<string>();
-            List<string> stags1 = tt.ToList(stags, " ,", true, false);
+            List<string> values = new List<string>();
+            List<string> codes = tt.ToList(stags, " ,", true, false);
             foreach (MarcTag mtag in this)
             {
-                foreach (string str in stags1)
+                foreach (string stag in codes)
                 {
-                    if (mtag.Code == str.Substring(0, 3))
-                        stringList.AddRange(mtag.GetSubTags(str.Substring(3), 0));
+                    if (mtag.Code == stag.Substring(0, 3))
+                        values.AddRange(mtag.GetSubTags(stag.Substring(3), 0));
                 }
             }
-            return stringList;
+            return values;
         }
 
         public List<string> GetAllSubTags(string stags, string sep)
@@ -302,17 +302,17 @@ namespace EvvoRix
 
         public List<MarcSubtag> GetMarcSubTags(string stags)
         {
-            List<MarcSubtag> marcSubtagList = new List<MarcSubtag>();
-            List<string> stags1 = tt.ToList(stags, " ,", true, false);
+            List<MarcSubtag> subtags = new List<MarcSubtag>();
+            List<string> codes = tt.ToList(stags, " ,", true, false);
             foreach (MarcTag mtag in this)
             {
-                foreach (string stag in stags1)
+                foreach (string stag in codes)
                 {
                     if (mtag.Code == stag.Substring(0, 3))
-                        marcSubtagList.AddRange(mtag.GetMarcSubTags(stag.Substring(3)));
+                        subtags.AddRange(mtag.GetMarcSubTags(stag.Substring(3)));
                 }
             }
-            return marcSubtagList;
+            return subtags;
         }
 
         public string GetSubTags(string stags, string sep)
@@ -324,7 +324,7 @@ namespace EvvoRix
         {
             if (!MarcTag.IsSubtag(stag, false))
                 return;
-            string stag1 = stag.Substring(3, 1);
+            string code = stag.Substring(3, 1);
             var mtag = new MarcTag();
             if (!bNewTag)
                 mtag = GetTag(stag.Substring(0, 3));
@@ -333,7 +333,7 @@ namespace EvvoRix
                 Add(mtag);
                 mtag.Code = stag;
             }
-            mtag.Add(stag1, val, false);
+            mtag.Add(code, val, false);
             Modify = true;
         }
 
@@ -708,26 +708,26 @@ namespace EvvoRix
 
         public void AddKeyWords(string keyWords)
         {
-            List<string> strList = tt.ToList(keyWords, ",;", true, true);
-            if (strList.Count == 0)
+            List<string> words = tt.ToList(keyWords, ",;", true, true);
+            if (words.Count == 0)
                 return;
-            string marcSubtag = mf.URT("653a", "610a");
-            MarcTag or = GetOrAddTag(marcSubtag);
-            foreach (string val in strList)
-                or.Add(marcSubtag.Substring(3, 1), val, false);
-            or.SortSubtags();
+            string stag = mf.TagKeyWords;
+            MarcTag mtag = GetOrAddTag(stag);
+            foreach (string val in words)
+                mtag.Add(stag.Substring(3, 1), val, false);
+            mtag.SortSubtags();
         }
 
         public void AddAuthors(string authors)
         {
-            List<string> strList = tt.ToList(authors, ",;", true, true);
-            if (strList.Count == 0)
+            List<string> names = tt.ToList(authors, ",;", true, true);
+            if (names.Count == 0)
                 return;
-            string s = mf.URT("700a", "701a");
-            foreach (string str in strList)
+            string stag = mf.URT("700a", "701a");
+            foreach (string name in names)
             {
-                MarcTag marcTag = new MarcTag(tt.Left(s, 3));
-                marcTag.Add(s.Substring(3, 1), str, false);
+                MarcTag marcTag = new MarcTag(tt.Left(stag, 3));
+                marcTag.Add(stag.Substring(3, 1), name, false);
                 Add(marcTag);
             }
         }
@@ -747,57 +747,56 @@ namespace EvvoRix
         {
             if (bInv)
                 InvToMarc();
-            List<string> stringList = tt.ToList(Unparse(), MarcRecord.spTag, false, false);
-            StringBuilder stringBuilder1 = new StringBuilder();
-            StringBuilder stringBuilder2 = new StringBuilder();
-            int length1 = 0;
-            foreach (string str1 in stringList)
+            List<string> tags = tt.ToList(Unparse(), spTag, false, false);
+            StringBuilder directory = new StringBuilder();
+            StringBuilder fields = new StringBuilder();
+            int offset = 0;
+            foreach (string tag in tags)
             {
-                string str2 = str1.Substring(0, 3);
-                if (!(str2 == "000"))
+                string code = tag.Substring(0, 3);
+                if (code != "000")
                 {
-                    int startIndex = MarcTag.IsControlTag(str1, false) ? 7 : 3;
-                    string str3 = str1.Substring(startIndex) + spTag;
-                    stringBuilder1.AppendFormat("{0}{1:D4}{2:D5}", str2, str3.Length, length1);
-                    length1 += str3.Length;
-                    stringBuilder2.Append(str3);
+                    int startIndex = MarcTag.IsControlTag(tag, false) ? 7 : 3;
+                    string field = tag.Substring(startIndex) + spTag;
+                    directory.AppendFormat("{0}{1:D4}{2:D5}", code, field.Length, offset);
+                    offset += field.Length;
+                    fields.Append(field);
                 }
             }
-            stringBuilder2.Append(MarcRecord.spRec);
-            stringBuilder1.Append(MarcRecord.spTag);
-            string str = string.Format("{0:D5}n{1}{2}  22{3:D5}   450", 24 + stringBuilder1.Length + stringBuilder2.Length, RecType, BibLevel, 24 + stringBuilder1.Length) + (mf.MARC21 ? "0" : " ") + stringBuilder1.ToString() + stringBuilder2.ToString();
-            if (tt.ToInt(str.Substring(0, 5), 0) != str.Length)
+            fields.Append(spRec);
+            directory.Append(spTag);
+            string marc = string.Format("{0:D5}n{1}{2}  22{3:D5}   450", 24 + directory.Length + fields.Length, RecType, BibLevel, 24 + directory.Length) + (mf.MARC21 ? "0" : " ") + directory + fields;
+            if (tt.ToInt(marc.Substring(0, 5), 0) != marc.Length)
                 tt.Logout("Wrong MARC format!", "MarcRecord.DocToMarc", "", "");
-            return str;
+            return marc;
         }
 
         public void InvToMarc()
         {
-            string s1 = tt.GetProp("MarcFormat.ParityMarcInv", "", -1);
-            if (tt.IsOff(s1))
-                s1 = ParityMarcInvDefault;
-            string s2 = s1.Substring(0, 3);
-            if (!tt.IsNumber(s2))
+            string parity = tt.GetProp("MarcFormat.ParityMarcInv", "", -1);
+            if (tt.IsOff(parity))
+                parity = ParityMarcInvDefault;
+            string tag = parity.Substring(0, 3);
+            if (!tt.IsNumber(tag))
             {
-                s1 = ParityMarcInvDefault;
-                s2 = s1.Substring(0, 3);
+                parity = ParityMarcInvDefault;
+                tag = parity.Substring(0, 3);
                 tt.Logout("Неверный формат параметра MarcFormat.ParityMarcInv. Используется значение по умолчанию!", "", "", "");
             }
-            string s3 = s1.Substring(4);
-            List<string> strList = tt.ToList(s3, ",", true, true);
+            List<string> pairs = tt.ToList(parity.Substring(4), ",", true, true);
             if (DocId <= 0)
                 return;
             QData qdata = QData.Load("SELECT * FROM INV WHERE DOC_ID={0}", DocId);
             foreach (QRow qrow in qdata)
             {
-                MarcTag marcTag = new MarcTag(s2);
-                foreach (string str1 in strList)
+                MarcTag marcTag = new MarcTag(tag);
+                foreach (string pair in pairs)
                 {
-                    string str2 = str1.Substring(1);
-                    string stag = str1.Substring(0, 1);
-                    string val = tt.StringOf(qrow.AsObject(str2));
+                    string column = pair.Substring(1);
+                    string code = pair.Substring(0, 1);
+                    string val = tt.StringOf(qrow.AsObject(column));
                     if (tt.IsOn(val))
-                        marcTag.Add(stag, val, false);
+                        marcTag.Add(code, val, false);
                 }
                 AddTag(marcTag);
             }
@@ -805,89 +804,88 @@ namespace EvvoRix
 
         public static string MarcToDocItem(string marcDoc)
         {
-            StringBuilder stringBuilder = new StringBuilder();
+            StringBuilder item = new StringBuilder();
             try
             {
-                stringBuilder.AppendFormat("000  {0}0     n{1}  2200217   4500", (object)MarcRecord.spSubtag, (object)marcDoc.Substring(6, 2));
-                int startIndex1 = 24;
-                int num1 = tt.ToInt(marcDoc.Substring(12, 5), 0) - 1;
-                int num2 = (num1 - startIndex1) / 12;
-                for (int index = 0; index < num2; ++index)
+                item.AppendFormat("000  {0}0     n{1}  2200217   4500", spSubtag, marcDoc.Substring(6, 2));
+                int entry = 24;
+                int directoryEnd = tt.ToInt(marcDoc.Substring(12, 5), 0) - 1;
+                int fieldCount = (directoryEnd - entry) / 12;
+                for (int index = 0; index < fieldCount; ++index)
                 {
-                    int length = tt.ToInt(marcDoc.Substring(startIndex1 + 3, 4), 0);
-                    int startIndex2 = tt.ToInt(marcDoc.Substring(startIndex1 + 7, 5), 0);
-                    stringBuilder.Append(spTag);
-                    string str = marcDoc.Substring(startIndex1, 3);
-                    stringBuilder.Append(str);
-                    if (MarcTag.IsControlTag(str, false))
-                        stringBuilder.Append("  ").Append(MarcRecord.spSubtag).Append("0");
-                    stringBuilder.Append(marcDoc.Substring(startIndex2 + num1 + 1, length - 1));
-                    startIndex1 += 12;
+                    int length = tt.ToInt(marcDoc.Substring(entry + 3, 4), 0);
+                    int start = tt.ToInt(marcDoc.Substring(entry + 7, 5), 0);
+                    item.Append(spTag);
+                    string code = marcDoc.Substring(entry, 3);
+                    item.Append(code);
+                    if (MarcTag.IsControlTag(code, false))
+                        item.Append("  ").Append(spSubtag).Append("0");
+                    item.Append(marcDoc.Substring(start + directoryEnd + 1, length - 1));
+                    entry += 12;
                 }
-                return stringBuilder.ToString();
+                return item.ToString();
             }
             catch (Exception ex)
             {
                 tt.Logout(string.Format("Обнаружена некорректная запись при загрузке документов! {0}", ex.Message), "", "", "");
-                return stringBuilder.ToString();
+                return item.ToString();
             }
         }
 
         public static string ToUTF8(string marcDoc)
         {
-            StringBuilder stringBuilder = new StringBuilder();
-            int startIndex = 24;
-            int num = tt.ToInt(marcDoc.Substring(12, 5), 0) - 1;
-            int num2 = (num - startIndex) / 12;
-            int num3 = 0;
-            for (int i = 0; i < num2; i = i + 1)
+            StringBuilder directory = new StringBuilder();
+            int entry = 24;
+            int directoryEnd = tt.ToInt(marcDoc.Substring(12, 5), 0) - 1;
+            int fieldCount = (directoryEnd - entry) / 12;
+            int offset = 0;
+            for (int i = 0; i < fieldCount; ++i)
             {
-                int num4 = tt.ToInt(marcDoc.Substring(startIndex + 3, 4), 0);
-                int num5 = tt.ToInt(marcDoc.Substring(startIndex + 7, 5), 0);
-                string value = marcDoc.Substring(startIndex, 3);
-                string s = marcDoc.Substring(num5 + num, num4);
-                int byteCount = Encoding.UTF8.GetByteCount(s);
-                stringBuilder.AppendFormat("{0}{1:D4}{2:D5}", value, byteCount, num3);
-                num3 += byteCount;
-                startIndex += 12;
+                int length = tt.ToInt(marcDoc.Substring(entry + 3, 4), 0);
+                int start = tt.ToInt(marcDoc.Substring(entry + 7, 5), 0);
+                string code = marcDoc.Substring(entry, 3);
+                string field = marcDoc.Substring(start + directoryEnd, length);
+                int byteCount = Encoding.UTF8.GetByteCount(field);
+                directory.AppendFormat("{0}{1:D4}{2:D5}", code, byteCount, offset);
+                offset += byteCount;
+                entry += 12;
             }
-            int num6 = num3 + 24 + num2 * 12 + 2;
-            string str = num6.ToString("D5") + marcDoc.Substring(5, 19);
-            return string.Format("{0}{1}{2}", str, stringBuilder.ToString(), marcDoc.Substring(24 + num2 * 12));
+            int recordLength = offset + 24 + fieldCount * 12 + 2;
+            string leader = recordLength.ToString("D5") + marcDoc.Substring(5, 19);
+            return string.Format("{0}{1}{2}", leader, directory, marcDoc.Substring(24 + fieldCount * 12));
         }
 
         public static string FromUTF8(string marcDoc)
         {
-            int length1 = marcDoc.Length;
-            if (length1 < 24 || marcDoc[length1 - 1] != 29)
+            int recordLength = marcDoc.Length;
+            if (recordLength < 24 || marcDoc[recordLength - 1] != spRec[0])
                 return marcDoc;
-            if (marcDoc[length1 - 2] != spTag[0])
+            if (marcDoc[recordLength - 2] != dTag)
             {
-                marcDoc = marcDoc.Substring(0, length1 - 1) + spTag + spRec;
-                ++length1;
+                marcDoc = marcDoc.Substring(0, recordLength - 1) + spTag + spRec;
+                ++recordLength;
             }
-            StringBuilder stringBuilder = new StringBuilder();
-            int startIndex = 24;
-            int num1 = tt.ToInt(marcDoc.Substring(12, 5), 0);
-            string str1 = marcDoc.Substring(num1);
-            int num2 = (num1 - startIndex - 1) / 12;
-            int startIndex1 = 0;
-            for (int index = 0; index < num2; ++index)
+            StringBuilder directory = new StringBuilder();
+            int entry = 24;
+            int baseAddress = tt.ToInt(marcDoc.Substring(12, 5), 0);
+            string data = marcDoc.Substring(baseAddress);
+            int fieldCount = (baseAddress - entry - 1) / 12;
+            int fieldEnd = 0;
+            for (int index = 0; index < fieldCount; ++index)
             {
-                int startIndex2 = startIndex1;
-                startIndex1 = str1.IndexOf(spTag[0], startIndex1) + 1;
-                if (startIndex1 == 0)
+                int fieldStart = fieldEnd;
+                fieldEnd = data.IndexOf(dTag, fieldEnd) + 1;
+                if (fieldEnd == 0)
                     return marcDoc;
-                int length2 = startIndex1 - startIndex2;
-                string str2 = marcDoc.Substring(startIndex, 3);
-                stringBuilder.AppendFormat("{0}{1:D4}{2:D5}", str2, length2, startIndex2);
-                startIndex += 12;
+                string code = marcDoc.Substring(entry, 3);
+                directory.AppendFormat("{0}{1:D4}{2:D5}", code, fieldEnd - fieldStart, fieldStart);
+                entry += 12;
             }
-            string str3 = length1.ToString("D5") + marcDoc.Substring(5, 19);
-            string str4 = string.Format("{0}{1}{2}", str3, stringBuilder.ToString(), marcDoc.Substring(24 + num2 * 12));
-            if (str4.Length != length1)
+            string leader = recordLength.ToString("D5") + marcDoc.Substring(5, 19);
+            string marc = string.Format("{0}{1}{2}", leader, directory, marcDoc.Substring(24 + fieldCount * 12));
+            if (marc.Length != recordLength)
                 tt.Logout("Wrong Doc Length", "MarcRecord.FromUtf8", "", "");
-            return str4;
+            return marc;
         }
 
         public bool IsModify()
@@ -1032,7 +1030,7 @@ namespace EvvoRix
                 }
             }
             if (tt.IsOff(title))
-                title = GetSubTags(mf.URT("245a", "200a"), "; ");
+                title = GetSubTags(mf.TagTitle, "; ");
             return tt.MT(author, title, ". ").Replace("..", ".");
         }
 
