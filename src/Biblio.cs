@@ -487,19 +487,19 @@ namespace EvvoRix
 
 		public string GetMultilevelBiblioForVol ( )
 			{
-			string str1 = "" ;
-			string str2 = "" ;
+			string single = "" ;
+			string compressed = "" ;
 			MarcRecord linkrec = new MarcRecord ( ) ;
 			if ( mf . RUSMARC )
 				{
 				MarcTag repRec = Rec . GetTag ( "463" ) ;
 				if ( ! repRec . IsEmpty ( ) )
 					{
-					str1 = GetSingleLevelBiblio ( ) ;
+					single = GetSingleLevelBiblio ( ) ;
 					linkrec = repRec . LinkTagToRec ( ) ;
 					Biblio m = new Biblio ( linkrec ) ;
 					m . Init ( full , bold , bh , bt , br ) ;
-					str2 = m . GetCompressedBiblio ( ) ;
+					compressed = m . GetCompressedBiblio ( ) ;
 					}
 				else
 					{
@@ -508,10 +508,10 @@ namespace EvvoRix
 						{
 						Biblio m = new Biblio ( linkrec ) ;
 						m . Init ( full , bold , bh , bt , br ) ;
-						str1 = m . GetSingleLevelBiblio ( ) ;
+						single = m . GetSingleLevelBiblio ( ) ;
 						}
 
-					str2 = GetCompressedBiblio ( ) ;
+					compressed = GetCompressedBiblio ( ) ;
 					}
 				}
 			else
@@ -523,13 +523,13 @@ namespace EvvoRix
 					{
 					Biblio m = new Biblio ( linkrec ) ;
 					m . Init ( full , bold , bh , bt , br ) ;
-					str1 = m . GetSingleLevelBiblio ( ) ;
+					single = m . GetSingleLevelBiblio ( ) ;
 					}
 
-				str2 = GetCompressedBiblio ( ) ;
+				compressed = GetCompressedBiblio ( ) ;
 				}
 
-			return str1 . MT ( str2 , br ) ;
+			return single . MT ( compressed , br ) ;
 			}
 
 		public string GetMultilevelBiblioForMultiVol ( )
@@ -559,8 +559,8 @@ namespace EvvoRix
 					m . Init ( full , bold , bh , bt , br ) ;
 					str = m . GetSingleLevelBiblio ( ) ;
 					}
-				string str1 = GetSpecificationForPeriodicals ( ) ;
-				res = str . MT ( str1 , br ) ;
+				string spec = GetSpecificationForPeriodicals ( ) ;
+				res = str . MT ( spec , br ) ;
 				}
 			else
 				res = GetSingleLevelBiblio ( ) ;
@@ -1073,19 +1073,19 @@ namespace EvvoRix
 					// Indicator 2 marks ISMN. Indicator 7 takes its prefix from the source in $2.
 					if ( marcTag . Ind1 == "2" )
 						{
-						bool flag2 = false;
+						bool bErr = false;
 						if (tt.IsEmpty (sS4))
 							{
 							sS4 = marcTag.GetSubTag ('z');
 							if (!tt.IsEmpty (sS4))
-								flag2 = true;
+								bErr = true;
 							}
 
 						sS4 = sS4.CT ("ISMN ");
 						string b = marcTag.GetSubTag ('b').CT ("(", ")").MT (marcTag.GetSubTag ('c'), s_colon);
 
 						sS4 = sS4.MT (b , s_colon);
-						if (flag2)
+						if (bErr)
 							sS4 += err;
 						}
 					else if (marcTag.Ind1 == "7")
@@ -1100,19 +1100,19 @@ namespace EvvoRix
 				bStr = "";
 				foreach ( MarcTag marcTag in this . Rec . GetTags ( "027" ) )
 					{
-					bool flag2 = false;
+					bool bErr = false;
 					sS4 = marcTag.GetSubTag ('a');
 					if (tt.IsEmpty (sS4))
 						{
 						sS4 = marcTag.GetSubTag ('z');
 						if (!tt.IsEmpty (sS4))
-							flag2 = true;
+							bErr = true;
 						}
 
 					sS4 = sS4.CT ("STRN ");
 					string sStr2 = marcTag.GetSubTag ('b').CT ("(", ")").MT (marcTag.GetSubTag ('c'), s_colon);
 					sS4 = sS4.MT (sStr2 , s_colon);
-					if (flag2)
+					if (bErr)
 						sS4 += err;
 					bStr = bStr.MT (sS4 , msep);
 					}
@@ -1125,19 +1125,19 @@ namespace EvvoRix
 				bStr = "";
 				foreach (MarcTag marcTag in this.Rec.GetTags ("013"))
 					{
-					bool flag2 = false;
+					bool bErr = false;
 					sS4 = marcTag.GetSubTag ('a');
 					if (tt.IsEmpty (sS4))
 						{
 						sS4 = marcTag.GetSubTag ('z');
 						if (!tt.IsEmpty (sS4))
-							flag2 = true;
+							bErr = true;
 						}
 
 					sS4 = sS4.CT ("ISMN ");
 					string sStr2 = marcTag.GetSubTag ('b').CT ("(", ")").MT (marcTag.GetSubTag ('d'), s_colon);
 					sS4 = sS4.MT (sStr2 , s_colon);
-					if (flag2)
+					if (bErr)
 						sS4 += err;
 					bStr = bStr.MT (sS4 , msep);
 					}
@@ -1153,20 +1153,20 @@ namespace EvvoRix
 					// In MARC21, only 013 entries with indicator 0 are printed.
 					if (marcTag.Ind1 == "0")
 						{
-						bool flag2 = false;
+						bool bErr = false;
 						sS4 = marcTag.GetSubTag ('a');
 						if (tt.IsEmpty (sS4))
 							{
 							sS4 = marcTag.GetSubTag ('z');
 							if (!tt.IsEmpty (sS4))
-								flag2 = true;
+								bErr = true;
 							}
 
 						sS4 = sS4.CT ("ISRC ");
 						string val = marcTag.GetSubTag ('d').CT ("(", ")").MT (marcTag.GetSubTag ('c'), s_colon);
 						sS4 = sS4.MT (val , s_colon);
 
-						if (flag2)
+						if (bErr)
 							sS4 += err;
 						bStr = bStr.MT (sS4 , msep);
 						}
@@ -1180,13 +1180,13 @@ namespace EvvoRix
 				bStr = "";
 				foreach (MarcTag marcTag in this.Rec.GetTags ("015"))
 					{
-					bool flag2 = false;
+					bool bErr = false;
 					sS4 = marcTag.GetSubTag ('a');
 					if (tt.IsEmpty (sS4))
 						{
 						sS4 = marcTag.GetSubTag ('z');
 						if (!tt.IsEmpty (sS4))
-							flag2 = true;
+							bErr = true;
 						}
 
 					sS4 = sS4.CT ("ISRN ");
@@ -1194,7 +1194,7 @@ namespace EvvoRix
 					val = val.MT (marcTag.GetSubTag ('9'), ", ");
 
 					sS4 = sS4.MT (val , s_colon);
-					if (flag2)
+					if (bErr)
 						sS4 += err;
 					bStr = bStr.MT (sS4 , msep);
 					}
@@ -1204,13 +1204,13 @@ namespace EvvoRix
 				bStr = "";
 				foreach (MarcTag marcTag in this.Rec.GetTags ("016"))
 					{
-					bool flag2 = false;
+					bool bErr = false;
 					sS4 = marcTag.GetSubTag ('a');
 					if (tt.IsEmpty (sS4))
 						{
 						sS4 = marcTag.GetSubTag ('z');
 						if (!tt.IsEmpty (sS4))
-							flag2 = true;
+							bErr = true;
 						}
 
 					sS4 = sS4.CT ("ISRC ");
@@ -1218,7 +1218,7 @@ namespace EvvoRix
 					b = b.MT (marcTag.GetSubTag ('9'), ", ");
 
 					sS4 = sS4.MT (b , s_colon);
-					if (flag2)
+					if (bErr)
 						sS4 += err;
 					bStr = bStr.MT (sS4 , msep);
 					}
