@@ -61,8 +61,7 @@ namespace EvvoRix {
 		}
 
 		public void Clear() {
-			// defVal only lets the assignments be chained; all identifiers become zero.
-			int defVal = IDP = IDS = DOC_ID = INV_ID = IDBS = 0;
+			IDP = IDS = DOC_ID = INV_ID = IDBS = 0;
 			STATE = BS.NOTHING;
 			// A zero-tick DateTime marks a date as unset. Insert tests dates with tt.IsEmpty
 			// before writing them.
@@ -150,7 +149,7 @@ namespace EvvoRix {
 				return false;
 			if (DOC_ID == 0)
 				return false;
-			if (STATE == 0)
+			if (STATE == BS.NOTHING)
 				return false;
 			if (tt.IsEmpty(CHSDATE))
 				return false;
@@ -175,7 +174,7 @@ namespace EvvoRix {
 				vals = tt.MT(vals, DOC_ID.ToString(), ",");
 			}
 
-			if (STATE > 0) {
+			if (STATE > BS.NOTHING) {
 				cols = tt.MT(cols, "STATE", ",");
 				vals = tt.MT(vals, ((int)STATE).ToString(), ",");
 			}

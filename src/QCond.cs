@@ -31,7 +31,7 @@ namespace EvvoRix
 		
 		public bool bBind
 		{// Значение операции позволяют использовать в качестве операции связывания условий запроса
-			get {return (int) bind >= 3;}
+			get {return bind >= qbind.and;}
 		}
 		
 		public bool bCond
@@ -117,7 +117,7 @@ namespace EvvoRix
 		
 		public string SqlCond(string pref = "")
 		{
-			if (Val == null && (int) bind == 0 && sqlOp[(int)Oper].IndexOf('&') >= 0)
+			if (Val == null && bind == qbind.none && sqlOp[(int)Oper].IndexOf('&') >= 0)
 				return "";
 			if (!string.IsNullOrEmpty(Table))
 				pref = Table + ".";

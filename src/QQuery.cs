@@ -141,7 +141,7 @@ namespace EvvoRix
 			{if (Count <= 2)
 					return this;
 				Insert(0, new QCond(qbind.bb));
-				Append(qbind.@be);
+				Append(qbind.be);
 				return this;
 			}
 		}
