@@ -640,13 +640,13 @@ namespace EvvoRix
 				return id;
 			}
 
-			var list1 = qcopy.ConvertAll(x => x.ToKey() + "=" + x.ToVal());
-			int i = list1.FindIndex(x => x.StartsWith(idCol + "="));
+			var sets = qcopy.ConvertAll(x => x.ToKey() + "=" + x.ToVal());
+			int i = sets.FindIndex(x => x.StartsWith(idCol + "="));
 			if (i >= 0)
-				list1.RemoveAt(i);
+				sets.RemoveAt(i);
 
 			if (Exec(string.Format("UPDATE {0} SET {1} WHERE {2}={3}",
-					Table, tt.ToStr(list1, ", "), idCol, id) ) > 0 )
+					Table, tt.ToStr(sets, ", "), idCol, id) ) > 0 )
 			{
 				return id;
 			}
@@ -691,17 +691,16 @@ namespace EvvoRix
 			if (IsEmpty())
 				return "{}";
 
-			List<string> list1 = new List<string>();
+			List<string> pairs = new List<string>();
 			foreach (var item in this)
 			{
-				list1.Add(
+				pairs.Add(
 					string.Format("\"{0}\":\"{1}\"", item.Key,
 					item.ToStr().Replace(@"\", @"\\").Replace(@"""", @"\"""))
 				);
 			}
 			
-			string str = "{" + tt.ToStr(list1, ", ") + "}";
-			return str;
+			return "{" + tt.ToStr(pairs, ", ") + "}";
 		}
 
 		public void Set(QItem qitem)
@@ -840,8 +839,7 @@ namespace EvvoRix
 				sb.AppendFormat("<td>{0}</td>", td.ToStr().EncodeHtmlData());
 			}
 
-			string str = string.Format("<tr>{0}</tr>", sb.ToString());
-			return str;
+			return string.Format("<tr>{0}</tr>", sb);
 		}
 
 		public void SetType(string key, string stype)
