@@ -117,14 +117,14 @@ namespace EvvoRix
         public void Make008()
         {
             // The output is 40 blanks. A position with no source data stays blank.
-            string s0 = new string(' ', 40);
-            char[] c008 = s0.ToCharArray();
+            string blanks = new string(' ', 40);
+            char[] c008 = blanks.ToCharArray();
             string s = RecFrom.GetSubTag("100a");
             if (!s.IsEmpty())
             {
                 // The source is padded with 40 blanks so every fixed offset below exists even for
                 // a short or truncated 100a.
-                char[] c4xx = (s + s0).ToCharArray();
+                char[] c4xx = (s + blanks).ToCharArray();
                 // 100a[2..7] (yyyymmdd without the century) becomes 008[0..5]. For example,
                 // "20150312" gives "150312".
                 Array.ConstrainedCopy(c4xx, 2, c008, 0, 6);
@@ -174,7 +174,7 @@ namespace EvvoRix
             s = RecFrom.GetSubTag("105a");
             if (!s.IsEmpty())
             {
-                char[] c4xx = (s + s0).ToCharArray();
+                char[] c4xx = (s + blanks).ToCharArray();
                 // 105a[0..3], [4..7] and [8..10] go to 008[18..21], [24..27] and [29..31].
                 Array.ConstrainedCopy(c4xx, 0, c008, 18, 4);
                 Array.ConstrainedCopy(c4xx, 4, c008, 24, 4);
@@ -382,15 +382,15 @@ namespace EvvoRix
             #endregion
 
             #region Упаковка 200#1
-            List<string> mts1 = RecFrom.GetAllSubTags("200a");
+            List<string> titles = RecFrom.GetAllSubTags("200a");
             // With several 200 $a, the first becomes 245a and each other one becomes its own 740.
-            if (mts1.Count > 1)
+            if (titles.Count > 1)
             {
-                RecTo.SetSubTag("245a", mts1[0]);
-                for (int i = 1; i < mts1.Count; i++)
+                RecTo.SetSubTag("245a", titles[0]);
+                for (int i = 1; i < titles.Count; i++)
                 {
                     MarcTag mt = new MarcTag("740");
-                    mt.Add("a", mts1[i], false);
+                    mt.Add("a", titles[i], false);
                     RecTo.AddTag(mt);
                 }
                 RecFrom.DeleteAllSubTags("200a");
@@ -585,50 +585,50 @@ namespace EvvoRix
 
         private void Us2Rus008(MarcTag mt)
         {
-            string s1 = mt.GetSubTag("0");
+            string s008 = mt.GetSubTag("0");
             // Fewer than 40 characters means the positions read below may not exist, so no
             // 100/102/105 is made.
-            if (s1.Length < 40)
+            if (s008.Length < 40)
                 return;
 
-            string cent = Century(s1);
-            char[] c1 = s1.ToCharArray();
+            string cent = Century(s008);
+            char[] c008 = s008.ToCharArray();
             MarcTag mtt = new MarcTag("100");
 
             // This is the 100a template. Positions 2–7 take the date, and the tail holds the
             // defaults for the positions not taken from 008.
-            char[] c2 = "20yymmdd         ||| 0   y0189    ca".ToCharArray();
-            c2[0] = cent[0]; c2[1] = cent[1];
+            char[] c100 = "20yymmdd         ||| 0   y0189    ca".ToCharArray();
+            c100[0] = cent[0]; c100[1] = cent[1];
 
             // 008[0..14] (date, type, date1, date2) lands at 100a[2..16]. After this shift the
-            // date type sits at c2[8].
-            Array.ConstrainedCopy(c1, 0, c2, 2, 15);
-            switch (c2[8])
+            // date type sits at c100[8].
+            Array.ConstrainedCopy(c008, 0, c100, 2, 15);
+            switch (c100[8])
             {
-                case 'r': c2[8] = 'e'; break;
-                case 's': c2[8] = 'd'; break;
+                case 'r': c100[8] = 'e'; break;
+                case 's': c100[8] = 'd'; break;
             }
-            switch (s1[28]) // 20
+            switch (s008[28]) // 20
             {
-                case 'f': c2[20] = 'a'; break;
-                case 'a': c2[20] = 'b'; break;
-                case 's': c2[20] = 'c'; break;
-                case 'l': c2[20] = 'd'; break;
-                case 'c': c2[20] = 'e'; break;
-                case 'i': c2[20] = 'f'; break;
-                case 'o': c2[20] = 'g'; break;
-                case 'u': c2[20] = 'h'; break;
-                case ' ': c2[20] = 'y'; break;
-                case 'z': c2[20] = 'z'; break;
+                case 'f': c100[20] = 'a'; break;
+                case 'a': c100[20] = 'b'; break;
+                case 's': c100[20] = 'c'; break;
+                case 'l': c100[20] = 'd'; break;
+                case 'c': c100[20] = 'e'; break;
+                case 'i': c100[20] = 'f'; break;
+                case 'o': c100[20] = 'g'; break;
+                case 'u': c100[20] = 'h'; break;
+                case ' ': c100[20] = 'y'; break;
+                case 'z': c100[20] = 'z'; break;
             }
-            switch (s1[38]) // 21
+            switch (s008[38]) // 21
             {
-                case ' ': c2[21] = '0'; break;
-                case 'd': c2[21] = '1'; break;
+                case ' ': c100[21] = '0'; break;
+                case 'd': c100[21] = '1'; break;
             }
-            Array.ConstrainedCopy(c1, 35, c2, 22, 3);
+            Array.ConstrainedCopy(c008, 35, c100, 22, 3);
 
-            mtt.Add("a", new string(c2));
+            mtt.Add("a", new string(c100));
             RecTo.AddTag(mtt);
 
             // A language is taken from 008[35..37] only when no 041 exists, because 041 is
@@ -636,7 +636,7 @@ namespace EvvoRix
             if (RecFrom.GetSubTag("041a").IsEmpty())
             {
                 string s;
-                s = s1.Substring(35, 3);
+                s = s008.Substring(35, 3);
                 if (s != "   ")
                 {
                     mtt = new MarcTag("101");
@@ -646,22 +646,22 @@ namespace EvvoRix
                 }
             }
 
-            string s2 = s1.Substring(15, 3).Trim();
-            if (s2 != "")
+            string country = s008.Substring(15, 3).Trim();
+            if (country != "")
             {
                 mtt = new MarcTag("102");
-                mtt.Add("a", s2);
+                mtt.Add("a", country);
                 RecTo.AddTag(mtt);
             }
 
             mtt = new MarcTag("105");
             // 105a template. Positions 0–10 are overwritten from 008[18..21], [24..27] and
             // [29..31], and the "000zy" tail stays.
-            char[] c4 = "        000zy".ToCharArray();
-            Array.ConstrainedCopy(c1, 18, c4, 0, 4);
-            Array.ConstrainedCopy(c1, 24, c4, 4, 4);
-            Array.ConstrainedCopy(c1, 29, c4, 8, 3);
-            mtt.Add("a", new string(c4));
+            char[] c105 = "        000zy".ToCharArray();
+            Array.ConstrainedCopy(c008, 18, c105, 0, 4);
+            Array.ConstrainedCopy(c008, 24, c105, 4, 4);
+            Array.ConstrainedCopy(c008, 29, c105, 8, 3);
+            mtt.Add("a", new string(c105));
             RecTo.AddTag(mtt);
         }
 
@@ -994,14 +994,14 @@ namespace EvvoRix
             string a = mt.GetSubTag('a').Replace(",", " ").Replace("  ", " ");
             if (a.IsEmpty()) return;
             a = a.Trim();
-            string s4;
+            string relator;
             string fio;
             string io;
             a.Div(out fio, out io, " ", true, false);
 
-            s4 = mt.GetSubTag('e');
+            relator = mt.GetSubTag('e');
             // A relator in $e makes the name a 702 with $4. Without one it becomes a 701.
-            MarcTag mt7 = new MarcTag(s4.IsEmpty() ? "701" : "702");
+            MarcTag mt7 = new MarcTag(relator.IsEmpty() ? "701" : "702");
 
             mt7.Add('a', fio, false);
             string q = mt.GetSubTag('q');
@@ -1012,9 +1012,9 @@ namespace EvvoRix
                 if (q.IsEmpty() || io_code == 'b')
                     mt7.Add(io_code, io, false);
             }
-            if (!s4.IsEmpty())
+            if (!relator.IsEmpty())
             {
-                mt7.Add('4', s4, false);
+                mt7.Add('4', relator, false);
             }
             TagParam = TagParam.Substring(1);
             TransferTag(mt, mt7, false, recTo);
