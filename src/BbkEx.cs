@@ -1,13 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 
-
-
 namespace EvvoRix {
 	public class BbkEx {
 		public static BbkEx Current { get; set; }
-		private List<KeyValue> 
-			CodeTypes { get; set; }
+		private List<KeyValue> CodeTypes { get; set; }
 					
 		public BbkEx() {
 			Current = this;
@@ -25,16 +22,12 @@ namespace EvvoRix {
 		/// </summary>
 		public static List<string> Get(MarcRecord rec) {
 			if (Current == null) new BbkEx();
-			var 
-				lg = rec.GetTags(mf.URT("084", "686")).ConvertAll(x => new KeyVal( x.GetSubTag("2"), x.GetSubTag("a")))
+			var numbers = rec.GetTags(mf.URT("084", "686")).ConvertAll(x => new KeyVal( x.GetSubTag("2"), x.GetSubTag("a")))
 					.FindAll(x => tt.IsOn(x.Val));
-			var
-				lg1 = lg.GroupBy(x => x.Key);
-			var
-				lst = new List<string>()
-				;
+			var groups = numbers.GroupBy(x => x.Key);
+			var lst = new List<string>();
 
-			foreach (var kv in lg) {
+			foreach (var kv in numbers) {
 				if (tt.IsOff(kv.Key)) {
 					kv.Key = "ББК";
 				} 
@@ -44,7 +37,7 @@ namespace EvvoRix {
 				if (ct != null) kv.Key = ct.Value;
 			}
 
-			foreach (var g in lg1) {
+			foreach (var g in groups) {
 				lst.Add(
                     g.Key+" "+tt.ToStr(new List<string>(g.Select(x => x.Val)), "+")
                     );

@@ -105,19 +105,12 @@ namespace EvvoRix {
         /// </summary>
         public void Logout(string usr = "") {
 			aVals.Clear();
-			string
-				dops = ";",
-				sql
-				;
-			string 
-				user = (tt.IsOn(usr) ? usr : GetUser == null ? "Web" : GetUser());
-			var
-				objs = new object[] {
+			string user = (tt.IsOn(usr) ? usr : GetUser == null ? "Web" : GetUser());
+			var objs = new object[] {
 					user, OpCode, DateTime.Now, str1, str2, str3,
 					int1, int2, int3, int4, int5, int6,
 					date1, date2, Item
-				}
-				;
+				};
 			// The list was already cleared above, so an early return leaves no stale values
 			// behind.
 			if (OpCode == 0) return;
@@ -126,7 +119,7 @@ namespace EvvoRix {
 				Add(obj);
 			}
 
-			sql = string.Format(
+			string sql = string.Format(
 				"INSERT INTO MARCSTAT(USERNAME,OPCODE,DATESTAT,STR1,STR2,STR3,INT1,INT2,INT3,INT4,INT5,INT6,DATE1,DATE2,ITEM) "
 				+ "VALUES({0})"
 				, tt.ToStr(aVals, ", ")
@@ -145,7 +138,7 @@ namespace EvvoRix {
 			if (bs.DOC_ID > 0) 	this.int1 = bs.DOC_ID;
 			if (bs.IDP > 0) 	this.int2 = bs.IDP;
 			if (bs.INV_ID > 0) 	this.int3 = bs.INV_ID;
-			if (bs.STATE > 0) 	this.int4 = (int) bs.STATE;
+			if (bs.STATE > BS.NOTHING) 	this.int4 = (int) bs.STATE;
 			if (bs.IDS > 0) 	this.int5 = bs.IDS;
 			if (bs.IDBS > 0) 	this.int6 = bs.IDBS;
 			if (!tt.IsEmpty(bs.RETDATE)) this.date1 = tt.Clone(bs.RETDATE);
