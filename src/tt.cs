@@ -216,9 +216,9 @@ namespace EvvoRix
 
 		static public int ToInteger( this string str )
 		{
-			int out0 = 0;
-			int.TryParse( str, out out0 );
-			return out0;
+			int res = 0;
+			int.TryParse( str, out res );
+			return res;
 		}
 
 		static public bool ToBool( this string str, bool defVal = false )
@@ -941,11 +941,10 @@ namespace EvvoRix
 
 		static public bool IsNumber( this string str )
 		{
-			string s = str;
 			// An empty string counts as a number.
-			for( int i = 0; i < s.Length; i++ )
+			for( int i = 0; i < str.Length; i++ )
 			{
-				if( Char.IsDigit( s[ i ] ) )
+				if( Char.IsDigit( str[ i ] ) )
 					continue;
 
 				return false;
@@ -956,11 +955,11 @@ namespace EvvoRix
 		static public string ToMD5( this string str )
 		{
 			string hashString;
-			using( System.Security.Cryptography.MD5 md5Hash = MD5.Create() )
+			using( MD5 md5Hash = MD5.Create() )
 			{
 				// Encoding.Default is the system ANSI code page, so the same text can hash
 				// differently on machines with other code pages.
-				byte[] data = md5Hash.ComputeHash( System.Text.Encoding.Default.GetBytes( str ) );
+				byte[] data = md5Hash.ComputeHash( Encoding.Default.GetBytes( str ) );
 				StringBuilder sBuilder = new StringBuilder();
 
 				for( int i = 0; i < data.Length; i++ )
@@ -1193,13 +1192,13 @@ namespace EvvoRix
 
 		static public bool LoadScript( string fileName, ref List<string> alist )
 		{
-			string bashDir = Path.GetDirectoryName( fileName );
+			string baseDir = Path.GetDirectoryName( fileName );
 			// A bare file name with no directory fails, because imports are resolved relative to
 			// that directory.
-			if( string.IsNullOrEmpty( bashDir ) )
+			if( string.IsNullOrEmpty( baseDir ) )
 				return false;
 
-			bashDir += "\\";
+			baseDir += "\\";
 
 			try
 			{
@@ -1214,7 +1213,7 @@ namespace EvvoRix
 							// A second character of ':' marks an absolute drive path. Anything
 							// else is taken relative to the importing script's folder.
 							if( s.Length < 2 || s[ 1 ] != ':' )
-								s = bashDir + s;
+								s = baseDir + s;
 
 							bool res = LoadScript( s, ref alist );
 							// A failing nested import stops the whole load, and the lines already
@@ -1300,11 +1299,10 @@ namespace EvvoRix
 		{
 			string s = "";
 
-			string src = str;
 			// A space between digits separates thousands and is dropped.
-			for( int i = 0; i < src.Length; ++i )
-				if( !( Char.IsWhiteSpace( src[ i ] ) && i > 0 && i + 1 < src.Length && Char.IsDigit( src[ i - 1 ] ) && Char.IsDigit( src[ i + 1 ] ) ) )
-					s += ( Char.IsDigit( src[ i ] ) ? src[ i ].ToString() : "." );
+			for( int i = 0; i < str.Length; ++i )
+				if( !( Char.IsWhiteSpace( str[ i ] ) && i > 0 && i + 1 < str.Length && Char.IsDigit( str[ i - 1 ] ) && Char.IsDigit( str[ i + 1 ] ) ) )
+					s += ( Char.IsDigit( str[ i ] ) ? str[ i ].ToString() : "." );
 
 			List<string> list = s.ToList( ".", true );
 			if( list.Count() == 0 )
@@ -1338,10 +1336,10 @@ namespace EvvoRix
 			return false;
 		}
 
-		static public bool In( this int str, params int[] args )
+		static public bool In( this int val, params int[] args )
 		{
 			foreach( var ca in args )
-				if( ca == str )
+				if( ca == val )
 					return true;
 
 			return false;
