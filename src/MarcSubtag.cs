@@ -44,9 +44,9 @@ namespace EvvoRix {
         /// Marks the subfield modified only when the value changes.
         /// </summary>
         public void Set(string val) {
-			string _val = this.Val;
+			string old = this.Val;
 			this.val = val;
-			if (this.Val != _val) {
+			if (this.Val != old) {
 				this.modify = true;
 			}
 		}

@@ -352,11 +352,9 @@ namespace EvvoRix {
 		public bool Trim() {
 			bool rt = false;
 			foreach (var ms in this) {
-				string val1 = ms.Val, val2;
-				val1 = val1.Trim();
-				val2 = val1;
-				if (val2 != ms.Val) {
-					ms.Set(val2);
+				string val = ms.Val.Trim();
+				if (val != ms.Val) {
+					ms.Set(val);
 					rt = true;
 				}
 
