@@ -105,7 +105,7 @@ namespace EvvoRix
                 // A sigla qualifies if it has copies free to order, or if its last copy has been
                 // handed out in a reading room, or if this point has STATUS 1. The first match
                 // ends the loop.
-                if (sd.ReadyToOrder || (sd.LastItem && (IsItemHandedOnReadingRoom(Rec.DocId, iIds) || (sd.LastItem && bpd.STATUS == 1))))
+                if (sd.ReadyToOrder || (sd.LastItem && (IsItemHandedOnReadingRoom(Rec.DocId, iIds) || (sd.LastItem && bpd.STATUS == BPDef.bpReadingRoom))))
                 {
                     ids = sd.IDS;
                     if (!sd.STORAGE) break;

@@ -11,7 +11,7 @@ namespace EvvoRix
 		/// <summary>
 		/// Status 1 marks the service point as a reading room.
 		/// </summary>
-		public bool bReadingRoom => Status == 1;
+		public bool bReadingRoom => Status == BPDef.bpReadingRoom;
 	}
 
 
