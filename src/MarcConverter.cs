@@ -777,7 +777,7 @@ namespace EvvoRix
 
         public void Rus2Us200(MarcTag mt)
         {
-            MarcTag mt7 = null;
+            MarcTag mt245 = null;
             // In a part, every 200 $a is removed and joined with "; " into 245 $p. This runs
             // before the title step, which then sees no $a.
             if (IsUniPart())
@@ -795,8 +795,8 @@ namespace EvvoRix
 
                 if (parall.IsOn())
                 {
-                    mt7 = RecTo.GetOrAddTag("245");
-                    mt7.Add("p", parall, false);
+                    mt245 = RecTo.GetOrAddTag("245");
+                    mt245.Add("p", parall, false);
                 }
             }
 
@@ -825,8 +825,8 @@ namespace EvvoRix
 
             // Handlers strip the leading '!' so TransferTag gets a plain mapping.
             TagParam = TagParam.Substring(1);
-            mt7 = RecTo.GetOrAddTag("245");
-            TransferTag(mt, mt7, true);
+            mt245 = RecTo.GetOrAddTag("245");
+            TransferTag(mt, mt245, true);
         }
 
         // Если имеем дело с частью составного документа
@@ -1316,20 +1316,20 @@ namespace EvvoRix
         {
             // The subfields map by position, a→a, c→d, d→b, z→z. Only first indicators 0 (→016)
             // and 2 (→013) are converted.
-            string cc1 = "acdz";
-            string cc2 = "adbz";
-            string indx;
+            string fromCodes = "acdz";
+            string toCodes = "adbz";
+            string tag;
             char ind1 = mt.Ind1[0];
             if (ind1 == '0')
-                indx = "016";
+                tag = "016";
             else if (ind1 == '2')
-                indx = "013";
+                tag = "013";
             else
                 return;
-            MarcTag mt2 = new MarcTag(indx);
-            for (int i = 0; i < cc1.Length; i++)
+            MarcTag mt2 = new MarcTag(tag);
+            for (int i = 0; i < fromCodes.Length; i++)
             {
-                mt2.Add(cc2[i].ToString(), mt.GetSubTag(cc1[i]), true);
+                mt2.Add(toCodes[i].ToString(), mt.GetSubTag(fromCodes[i]), true);
             }
             if (mt2.Count > 0)
                 RecTo.AddTag(mt2);
