@@ -289,9 +289,9 @@ namespace EvvoRix
 					{
 					// MARC21 keeps family and given names in one $a, so the comma goes after the
 					// first word: "Smith John" becomes "Smith, John".
-					KeyValue xx = ff . Div ( " " ) ;
-					if ( tt . IsOn ( xx . Value ) )
-						ff = xx . Key + ", " + xx . Value ;
+					KeyValue parts = ff . Div ( " " ) ;
+					if ( tt . IsOn ( parts . Value ) )
+						ff = parts . Key + ", " + parts . Value ;
 					}
 				}
 
@@ -300,14 +300,14 @@ namespace EvvoRix
 
 			if ( mf . RUSMARC )
 				{
-				List<string> bb = mt . GetSubTag ( 'b' ) . Append ( mt . GetSubTag ( 'g' ) , "|" ) . ToList ( "|" , false , true ) ;
+				List<string> forms = mt . GetSubTag ( 'b' ) . Append ( mt . GetSubTag ( 'g' ) , "|" ) . ToList ( "|" , false , true ) ;
 				// Appends the first element again so that index 1 exists even when only one name
 				// form is present. With b="И.О." only, both fullName=false and fullName=true pick
-				// "И.О.". This assumes ToList returns at least one item, or bb[0] throws.
-				bb . Add ( bb [ 0 ] ) ;
+				// "И.О.". This assumes ToList returns at least one item, or forms[0] throws.
+				forms . Add ( forms [ 0 ] ) ;
 				// ToInt(fullName) maps false to 0 and true to 1, so index 0 is the short form from
 				// $b and index 1 is $g when present.
-				ff = ff . Append ( bb [ tt . ToInt ( fullName ) ] , " " ) ;
+				ff = ff . Append ( forms [ tt . ToInt ( fullName ) ] , " " ) ;
 				if ( mf . RUSMARC && mt . Code == "600" )
 					ff = ff . Append ( mt . GetSubTag ( 'f' ) , " " ) ;
 				}
